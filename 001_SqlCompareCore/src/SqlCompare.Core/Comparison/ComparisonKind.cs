@@ -1,0 +1,3 @@
+namespace SqlCompare.Core.Comparison;
+
+public enum ComparisonKind { Schema, Server, Data }

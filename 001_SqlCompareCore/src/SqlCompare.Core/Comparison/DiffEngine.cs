@@ -1,0 +1,3 @@
+namespace SqlCompare.Core.Comparison;
+
+public enum DifferenceKind { OnlyInSource, OnlyInTarget, Different }

@@ -1,0 +1,3 @@
+namespace SqlCompare.Core.Text;
+
+public enum DiffLineKind { Equal, Removed, Added, Modified }

@@ -1,0 +1,11 @@
+namespace SqlCompare.App.Models;
+
+public enum AuthenticationMode
+{
+    Windows,
+    SqlServer,
+    EntraInteractive,
+    EntraPassword,
+    EntraIntegrated,
+    EntraDefault
+}

@@ -1,0 +1,8 @@
+namespace SqlCompare.App.Models;
+
+public enum ComparisonMode
+{
+    Schema,
+    Server,
+    Data
+}

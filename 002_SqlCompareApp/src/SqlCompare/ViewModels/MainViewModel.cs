@@ -1,0 +1,12 @@
+namespace SqlCompare.App.ViewModels;
+
+public enum UpdateState
+{
+    Hidden,
+    Checking,
+    Available,
+    Downloading,
+    ReadyToRestart,
+    UpToDate,
+    Error
+}
