@@ -1,4 +1,4 @@
-using SqlCompare.Core.IO;
+using SqlCompare.Core.Comparison;
 using SqlCompare.Core.Model;
 
 namespace SqlCompare.Core.Comparison;

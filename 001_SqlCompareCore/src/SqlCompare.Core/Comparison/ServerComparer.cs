@@ -117,7 +117,7 @@ public sealed class ServerComparer
         {
             SetComparer.Compare(result, _o, ObjectType.AuditSpecification, source.AuditSpecifications, target.AuditSpecifications,
                 a => a.Name,
-                (b, s, t) => { b.Prop("Audit", s.AuditName, t.AuditName, identifier: true); b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled); b.Set("Action", s.Actions, t.Actions); },
+                (b, s, t) => { b.Prop("Audit", s.AuditName, t.AuditName, ignoreCase: true); b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled); b.Set("Action", s.Actions, t.Actions); },
                 describe: a => "FOR SERVER AUDIT " + a.AuditName + ": " + string.Join(", ", a.Actions));
         }
 
@@ -135,7 +135,7 @@ public sealed class ServerComparer
         {
             SetComparer.Compare(result, _o, ObjectType.BackupDevice, source.BackupDevices, target.BackupDevices,
                 d => d.Name,
-                (b, s, t) => { b.Prop("Type", s.Type, t.Type); if (!_o.IgnoreServerPaths) b.Prop("PhysicalName", s.PhysicalName, t.PhysicalName, identifier: true); },
+                (b, s, t) => { b.Prop("Type", s.Type, t.Type); if (!_o.IgnoreServerPaths) b.Prop("PhysicalName", s.PhysicalName, t.PhysicalName, ignoreCase: true); },
                 describe: d => d.Type + " " + d.PhysicalName);
         }
 
@@ -167,8 +167,8 @@ public sealed class ServerComparer
                 (b, s, t) =>
                 {
                     b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled);
-                    b.Prop("EmailAddress", s.EmailAddress, t.EmailAddress, identifier: true);
-                    b.Prop("PagerAddress", s.PagerAddress, t.PagerAddress, identifier: true);
+                    b.Prop("EmailAddress", s.EmailAddress, t.EmailAddress, ignoreCase: true);
+                    b.Prop("PagerAddress", s.PagerAddress, t.PagerAddress, ignoreCase: true);
                     b.Prop("Category", s.Category, t.Category);
                     b.Prop("WeekdayPagerStartTime", s.WeekdayPagerStartTime, t.WeekdayPagerStartTime);
                     b.Prop("WeekdayPagerEndTime", s.WeekdayPagerEndTime, t.WeekdayPagerEndTime);
@@ -181,7 +181,7 @@ public sealed class ServerComparer
         {
             SetComparer.Compare(result, _o, ObjectType.AgentProxy, source.AgentProxies, target.AgentProxies,
                 p => p.Name,
-                (b, s, t) => { b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled); b.Prop("Credential", s.CredentialName, t.CredentialName, identifier: true); b.Prop("Description", s.Description, t.Description); b.Set("Subsystem", s.Subsystems, t.Subsystems); b.Set("Principal", s.Principals, t.Principals); },
+                (b, s, t) => { b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled); b.Prop("Credential", s.CredentialName, t.CredentialName, ignoreCase: true); b.Prop("Description", s.Description, t.Description); b.Set("Subsystem", s.Subsystems, t.Subsystems); b.Set("Principal", s.Principals, t.Principals); },
                 describe: p => "credential " + p.CredentialName + ": " + string.Join(", ", p.Subsystems));
         }
 
@@ -232,8 +232,8 @@ public sealed class ServerComparer
                     b.Prop("MaxIopsPerVolume", s.MaxIopsPerVolume, t.MaxIopsPerVolume);
                     b.Prop("MaxProcesses", s.MaxProcesses, t.MaxProcesses);
                 },
-                describe: p => p.IsExternal ? p.Name + " (external)" : p.Name,
-                detail: p => $"cpu {p.MinCpuPercent}-{p.MaxCpuPercent}%, memory {p.MinMemoryPercent}-{p.MaxMemoryPercent}%");
+                displayName: p => p.IsExternal ? p.Name + " (external)" : p.Name,
+                describe: p => $"cpu {p.MinCpuPercent}-{p.MaxCpuPercent}%, memory {p.MinMemoryPercent}-{p.MaxMemoryPercent}%");
         }
 
         if (Included(ObjectType.WorkloadGroup))
@@ -242,9 +242,9 @@ public sealed class ServerComparer
                 g => g.Name,
                 (b, s, t) =>
                 {
-                    b.Prop("Pool", s.PoolName, t.PoolName, identifier: true);
-                    b.Prop("ExternalPool", s.ExternalPoolName, t.ExternalPoolName, identifier: true);
-                    b.Prop("Importance", s.Importance, t.Importance, identifier: true);
+                    b.Prop("Pool", s.PoolName, t.PoolName, ignoreCase: true);
+                    b.Prop("ExternalPool", s.ExternalPoolName, t.ExternalPoolName, ignoreCase: true);
+                    b.Prop("Importance", s.Importance, t.Importance, ignoreCase: true);
                     b.Prop("RequestMaxMemoryGrantPercent", s.RequestMaxMemoryGrantPercent, t.RequestMaxMemoryGrantPercent);
                     b.Prop("RequestMaxCpuTimeSec", s.RequestMaxCpuTimeSec, t.RequestMaxCpuTimeSec);
                     b.Prop("RequestMemoryGrantTimeoutSec", s.RequestMemoryGrantTimeoutSec, t.RequestMemoryGrantTimeoutSec);
@@ -303,8 +303,8 @@ public sealed class ServerComparer
         b.Prop("Type", s.Type, t.Type);
         b.Prop("IsDisabled", s.IsDisabled, t.IsDisabled);
         b.Prop("HasServerAccess", s.HasServerAccess, t.HasServerAccess);
-        b.Prop("DefaultDatabase", s.DefaultDatabase, t.DefaultDatabase, identifier: true);
-        b.Prop("DefaultLanguage", s.DefaultLanguage, t.DefaultLanguage, identifier: true);
+        b.Prop("DefaultDatabase", s.DefaultDatabase, t.DefaultDatabase, ignoreCase: true);
+        b.Prop("DefaultLanguage", s.DefaultLanguage, t.DefaultLanguage, ignoreCase: true);
         b.Prop("IsPolicyChecked", s.IsPolicyChecked, t.IsPolicyChecked);
         b.Prop("IsExpirationChecked", s.IsExpirationChecked, t.IsExpirationChecked);
         if (!_o.IgnoreFixedServerRoleMembership)
@@ -314,24 +314,24 @@ public sealed class ServerComparer
     private void CompareServerRole(DetailBuilder b, ServerRoleInfo s, ServerRoleInfo t)
     {
         if (!s.IsFixedRole || !t.IsFixedRole)
-            b.Prop("Owner", s.Owner, t.Owner, identifier: true);
+            b.Prop("Owner", s.Owner, t.Owner, ignoreCase: true);
         if (!_o.IgnoreFixedServerRoleMembership || !s.IsFixedRole || !t.IsFixedRole)
             b.Set("Member", s.Members, t.Members);
     }
 
     private static void CompareLinkedServer(DetailBuilder b, LinkedServerInfo s, LinkedServerInfo t)
     {
-        b.Prop("Product", s.Product, t.Product, identifier: true);
-        b.Prop("Provider", s.Provider, t.Provider, identifier: true);
-        b.Prop("DataSource", s.DataSource, t.DataSource, identifier: true);
-        b.Prop("Location", s.Location, t.Location, identifier: true);
+        b.Prop("Product", s.Product, t.Product, ignoreCase: true);
+        b.Prop("Provider", s.Provider, t.Provider, ignoreCase: true);
+        b.Prop("DataSource", s.DataSource, t.DataSource, ignoreCase: true);
+        b.Prop("Location", s.Location, t.Location, ignoreCase: true);
         b.Prop("ProviderString", s.ProviderString, t.ProviderString);
-        b.Prop("Catalog", s.Catalog, t.Catalog, identifier: true);
+        b.Prop("Catalog", s.Catalog, t.Catalog, ignoreCase: true);
         b.Prop("IsRpcOutEnabled", s.IsRpcOutEnabled, t.IsRpcOutEnabled);
         b.Prop("IsDataAccessEnabled", s.IsDataAccessEnabled, t.IsDataAccessEnabled);
         b.Prop("IsCollationCompatible", s.IsCollationCompatible, t.IsCollationCompatible);
         b.Prop("UsesRemoteCollation", s.UsesRemoteCollation, t.UsesRemoteCollation);
-        b.Prop("CollationName", s.CollationName, t.CollationName, identifier: true);
+        b.Prop("CollationName", s.CollationName, t.CollationName, ignoreCase: true);
         b.Prop("ConnectTimeout", s.ConnectTimeout, t.ConnectTimeout);
         b.Prop("QueryTimeout", s.QueryTimeout, t.QueryTimeout);
         b.Prop("IsRemoteLoginEnabled", s.IsRemoteLoginEnabled, t.IsRemoteLoginEnabled);
@@ -347,7 +347,7 @@ public sealed class ServerComparer
         b.Prop("Type", s.Type, t.Type);
         b.Prop("State", s.State, t.State);
         b.Prop("Port", s.Port, t.Port);
-        b.Prop("Owner", s.Owner, t.Owner, identifier: true);
+        b.Prop("Owner", s.Owner, t.Owner, ignoreCase: true);
     }
 
     private void CompareAudit(DetailBuilder b, AuditInfo s, AuditInfo t)
@@ -356,7 +356,7 @@ public sealed class ServerComparer
         b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled);
         b.Prop("OnFailure", s.OnFailure, t.OnFailure);
         b.Prop("QueueDelayMs", s.QueueDelayMs, t.QueueDelayMs);
-        if (!_o.IgnoreServerPaths) b.Prop("FilePath", s.FilePath, t.FilePath, identifier: true);
+        if (!_o.IgnoreServerPaths) b.Prop("FilePath", s.FilePath, t.FilePath, ignoreCase: true);
         b.Prop("MaxFileSizeMb", s.MaxFileSizeMb, t.MaxFileSizeMb);
         b.Prop("MaxRolloverFiles", s.MaxRolloverFiles, t.MaxRolloverFiles);
         b.Prop("MaxFiles", s.MaxFiles, t.MaxFiles);
@@ -366,8 +366,8 @@ public sealed class ServerComparer
 
     private void CompareDatabase(DetailBuilder b, DatabaseSummaryInfo s, DatabaseSummaryInfo t)
     {
-        b.Prop("Owner", s.Owner, t.Owner, identifier: true);
-        b.Prop("Collation", s.Collation, t.Collation, identifier: true);
+        b.Prop("Owner", s.Owner, t.Owner, ignoreCase: true);
+        b.Prop("Collation", s.Collation, t.Collation, ignoreCase: true);
         b.Prop("CompatibilityLevel", s.CompatibilityLevel, t.CompatibilityLevel);
         b.Prop("RecoveryModel", s.RecoveryModel, t.RecoveryModel);
         b.Prop("State", s.State, t.State);
@@ -408,9 +408,9 @@ public sealed class ServerComparer
             (fb, fs, ft) =>
             {
                 fb.Prop("Type", fs.Type, ft.Type);
-                fb.Prop("FileGroup", fs.FileGroup, ft.FileGroup, identifier: true);
+                fb.Prop("FileGroup", fs.FileGroup, ft.FileGroup, ignoreCase: true);
                 if (!_o.IgnoreDatabaseFilePaths && !_o.IgnoreServerPaths)
-                    fb.Prop("PhysicalName", fs.PhysicalName, ft.PhysicalName, identifier: true);
+                    fb.Prop("PhysicalName", fs.PhysicalName, ft.PhysicalName, ignoreCase: true);
                 if (!_o.IgnoreDatabaseFileSizes)
                     fb.Prop("SizeMb", fs.SizeMb, ft.SizeMb);
                 fb.Prop("MaxSizeMb", fs.MaxSizeMb, ft.MaxSizeMb);
@@ -423,9 +423,9 @@ public sealed class ServerComparer
         b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled);
         b.Prop("Description", s.Description, t.Description);
         b.Prop("Category", s.Category, t.Category);
-        b.Prop("Owner", s.Owner, t.Owner, identifier: true);
+        b.Prop("Owner", s.Owner, t.Owner, ignoreCase: true);
         b.Prop("StartStepId", s.StartStepId, t.StartStepId);
-        b.Prop("NotifyEmailOperator", s.NotifyEmailOperator, t.NotifyEmailOperator, identifier: true);
+        b.Prop("NotifyEmailOperator", s.NotifyEmailOperator, t.NotifyEmailOperator, ignoreCase: true);
         b.Prop("NotifyLevelEmail", s.NotifyLevelEmail, t.NotifyLevelEmail);
         b.Prop("NotifyLevelEventLog", s.NotifyLevelEventLog, t.NotifyLevelEventLog);
         b.Prop("DeleteLevel", s.DeleteLevel, t.DeleteLevel);
@@ -435,17 +435,17 @@ public sealed class ServerComparer
             (sb, ss, ts) =>
             {
                 sb.Prop("Name", ss.Name, ts.Name);
-                sb.Prop("Subsystem", ss.Subsystem, ts.Subsystem, identifier: true);
+                sb.Prop("Subsystem", ss.Subsystem, ts.Subsystem, ignoreCase: true);
                 sb.Text("Command", ss.Command, ts.Command);
-                sb.Prop("DatabaseName", ss.DatabaseName, ts.DatabaseName, identifier: true);
+                sb.Prop("DatabaseName", ss.DatabaseName, ts.DatabaseName, ignoreCase: true);
                 sb.Prop("OnSuccessAction", ss.OnSuccessAction, ts.OnSuccessAction);
                 sb.Prop("OnSuccessStepId", ss.OnSuccessStepId, ts.OnSuccessStepId);
                 sb.Prop("OnFailAction", ss.OnFailAction, ts.OnFailAction);
                 sb.Prop("OnFailStepId", ss.OnFailStepId, ts.OnFailStepId);
                 sb.Prop("RetryAttempts", ss.RetryAttempts, ts.RetryAttempts);
                 sb.Prop("RetryIntervalMinutes", ss.RetryIntervalMinutes, ts.RetryIntervalMinutes);
-                sb.Prop("Proxy", ss.ProxyName, ts.ProxyName, identifier: true);
-                sb.Prop("OutputFileName", ss.OutputFileName, ts.OutputFileName, identifier: true);
+                sb.Prop("Proxy", ss.ProxyName, ts.ProxyName, ignoreCase: true);
+                sb.Prop("OutputFileName", ss.OutputFileName, ts.OutputFileName, ignoreCase: true);
             });
 
         b.Children<AgentJobScheduleInfo>("Schedule", s.Schedules, t.Schedules,
@@ -462,10 +462,10 @@ public sealed class ServerComparer
         b.Prop("IsEnabled", s.IsEnabled, t.IsEnabled);
         b.Prop("MessageId", s.MessageId, t.MessageId);
         b.Prop("Severity", s.Severity, t.Severity);
-        b.Prop("DatabaseName", s.DatabaseName, t.DatabaseName, identifier: true);
+        b.Prop("DatabaseName", s.DatabaseName, t.DatabaseName, ignoreCase: true);
         b.Prop("EventDescriptionKeyword", s.EventDescriptionKeyword, t.EventDescriptionKeyword);
         b.Prop("PerformanceCondition", s.PerformanceCondition, t.PerformanceCondition);
-        b.Prop("Job", s.JobName, t.JobName, identifier: true);
+        b.Prop("Job", s.JobName, t.JobName, ignoreCase: true);
         b.Prop("DelayBetweenResponsesSeconds", s.DelayBetweenResponsesSeconds, t.DelayBetweenResponsesSeconds);
         b.Prop("IncludeEventDescription", s.IncludeEventDescription, t.IncludeEventDescription);
         b.Prop("Category", s.Category, t.Category);
@@ -475,15 +475,15 @@ public sealed class ServerComparer
     private static void CompareMailAccount(DetailBuilder b, MailAccountInfo s, MailAccountInfo t)
     {
         b.Prop("Description", s.Description, t.Description);
-        b.Prop("EmailAddress", s.EmailAddress, t.EmailAddress, identifier: true);
+        b.Prop("EmailAddress", s.EmailAddress, t.EmailAddress, ignoreCase: true);
         b.Prop("DisplayName", s.DisplayName, t.DisplayName);
-        b.Prop("ReplyTo", s.ReplyTo, t.ReplyTo, identifier: true);
-        b.Prop("ServerName", s.ServerName, t.ServerName, identifier: true);
-        b.Prop("ServerType", s.ServerType, t.ServerType, identifier: true);
+        b.Prop("ReplyTo", s.ReplyTo, t.ReplyTo, ignoreCase: true);
+        b.Prop("ServerName", s.ServerName, t.ServerName, ignoreCase: true);
+        b.Prop("ServerType", s.ServerType, t.ServerType, ignoreCase: true);
         b.Prop("Port", s.Port, t.Port);
         b.Prop("UseSsl", s.UseSsl, t.UseSsl);
         b.Prop("UseDefaultCredentials", s.UseDefaultCredentials, t.UseDefaultCredentials);
-        b.Prop("UserName", s.UserName, t.UserName, identifier: true);
+        b.Prop("UserName", s.UserName, t.UserName, ignoreCase: true);
     }
 
     private static string Truncate(string? s, int max = 80)

@@ -5,6 +5,6 @@ public interface ILicenseClient
     string ServiceUrl { get; }
 
     Task<LicenseValidationResponse> ValidateAsync(
-        string licenseKey, string machineName, string licensedTo, string version,
+        string licenseKey, string machineName, string? licensedTo, string version,
         CancellationToken ct = default);
 }

@@ -27,6 +27,9 @@ public sealed partial class LicenseState
 	/// <summary>Whether a license key has been entered.</summary>
 	[JsonIgnore]
 	public bool HasKey => !string.IsNullOrWhiteSpace(LicenseKey);
+	/// <summary>Whether the trial has been started.</summary>
+	[JsonIgnore]
+	public bool HasTrial => !string.IsNullOrWhiteSpace(TrialKey) && TrialExpiresUtc != null;
 }
 
 /// <summary>The license service's answer to <c>ValidateLicense</c>.</summary>

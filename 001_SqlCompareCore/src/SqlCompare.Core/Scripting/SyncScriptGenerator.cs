@@ -229,7 +229,7 @@ public sealed class SyncScriptGenerator
             if (_o.IncludePermissions)
             {
                 foreach (var d in Diffs(ObjectType.Permission, DifferenceKind.OnlyInSource))
-                    Batch(ObjectScripter.ScriptPermission(_src.Permissions.First(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), null);
+                    Batch(ObjectScripter.ScriptPermission(_src.Permissions.First(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase)), revoke: false), null);
                 if (_o.IncludeDrops)
                     foreach (var d in Diffs(ObjectType.Permission, DifferenceKind.OnlyInTarget))
                     {
@@ -530,13 +530,13 @@ public sealed class SyncScriptGenerator
                 if (target.Kind != m.Kind || target.IsClr || m.IsClr)
                 {
                     Batch(ObjectScripter.ScriptDropModule(target), $"Drop {kind} {m.QuotedName} (kind differs)");
-                    Batch(_s.ScriptModule(m, alter: false), $"Create {kind} {m.QuotedName}");
+                    Batch(_s.ScriptModule(m, createOrAlter: false), $"Create {kind} {m.QuotedName}");
                 }
                 else
-                    Batch(_s.ScriptModule(m, alter: true), $"Alter {kind} {m.QuotedName}");
+                    Batch(_s.ScriptModule(m, createOrAlter: true), $"Alter {kind} {m.QuotedName}");
             }
             else
-                Batch(_s.ScriptModule(m, alter: false), $"Create {kind} {m.QuotedName}");
+                Batch(_s.ScriptModule(m, createOrAlter: false), $"Create {kind} {m.QuotedName}");
         }
 
         private void ScriptTrigger(ObjectDifference d, TriggerInfo tr)
@@ -547,10 +547,10 @@ public sealed class SyncScriptGenerator
                 if (target.IsDisabled != tr.IsDisabled && _cmp.Options.NormalizeDefinition(target.Definition) == _cmp.Options.NormalizeDefinition(tr.Definition))
                     Batch(ObjectScripter.ScriptTriggerState(tr), $"{(tr.IsDisabled ? "Disable" : "Enable")} trigger {tr.QuotedName}");
                 else
-                    Batch(_s.ScriptTrigger(tr, alter: true), $"Alter trigger {tr.QuotedName}");
+                    Batch(_s.ScriptTrigger(tr, createOrAlter: true), $"Alter trigger {tr.QuotedName}");
             }
             else
-                Batch(_s.ScriptTrigger(tr, alter: false), $"Create trigger {tr.QuotedName}");
+                Batch(_s.ScriptTrigger(tr, createOrAlter: false), $"Create trigger {tr.QuotedName}");
         }
 
         private void ScriptSecurity()

@@ -36,7 +36,6 @@ public sealed class SchemaComparer
                 source.Schemas.Where(s => _o.IsSchemaIncluded(s.Name)),
                 target.Schemas.Where(s => _o.IsSchemaIncluded(s.Name)),
                 s => s.Name, CompareSchema,
-                owner: null,
                 describe: s => s.Owner != null ? $"AUTHORIZATION [{s.Owner}]" : null);
         }
 
@@ -45,7 +44,7 @@ public sealed class SchemaComparer
             SetComparer.Compare(result, _o, ObjectType.UserDefinedType,
                 source.Types.Where(t => _o.IsObjectIncluded(t.Schema, t.Name)),
                 target.Types.Where(t => _o.IsObjectIncluded(t.Schema, t.Name)),
-                t => t.Key, CompareType, owner: null, describe: DescribeType);
+                t => t.Key, CompareType, describe: DescribeType);
         }
 
         if (Included(ObjectType.Table))
@@ -54,7 +53,6 @@ public sealed class SchemaComparer
                 source.Tables.Where(t => _o.IsObjectIncluded(t.Schema, t.Name)),
                 target.Tables.Where(t => _o.IsObjectIncluded(t.Schema, t.Name)),
                 t => t.Key, CompareTable,
-                owner: null,
                 describe: t => $"{t.Columns.Count} columns");
         }
 
@@ -64,7 +62,7 @@ public sealed class SchemaComparer
             SetComparer.Compare(result, _o, type,
                 source.Modules.Where(m => m.ObjectType == type && _o.IsObjectIncluded(m.Schema, m.Name)),
                 target.Modules.Where(m => m.ObjectType == type && _o.IsObjectIncluded(m.Schema, m.Name)),
-                m => m.Key, CompareModule, owner: null,
+                m => m.Key, CompareModule,
                 describe: m => m.Definition);
         }
 
@@ -73,7 +71,7 @@ public sealed class SchemaComparer
             SetComparer.Compare(result, _o, ObjectType.Trigger,
                 source.Triggers.Where(t => t.IsDatabaseTrigger || _o.IsObjectIncluded(t.Schema, t.Name)),
                 target.Triggers.Where(t => t.IsDatabaseTrigger || _o.IsObjectIncluded(t.Schema, t.Name)),
-                t => t.Key, CompareTrigger, owner: null,
+                t => t.Key, CompareTrigger,
                 describe: t => t.Definition);
         }
 
@@ -82,7 +80,7 @@ public sealed class SchemaComparer
             SetComparer.Compare(result, _o, ObjectType.Sequence,
                 source.Sequences.Where(s => _o.IsObjectIncluded(s.Schema, s.Name)),
                 target.Sequences.Where(s => _o.IsObjectIncluded(s.Schema, s.Name)),
-                s => s.Key, CompareSequence, owner: null,
+                s => s.Key, CompareSequence,
                 describe: s => $"{s.DataType} START WITH {s.StartValue} INCREMENT BY {s.Increment}");
         }
 
@@ -93,14 +91,14 @@ public sealed class SchemaComparer
                 target.Synonyms.Where(s => _o.IsObjectIncluded(s.Schema, s.Name)),
                 s => s.Key,
                 (b, s, t) => b.Identifier("BaseObjectName", s.BaseObjectName, t.BaseObjectName),
-                owner: null, describe: s => "FOR " + s.BaseObjectName);
+                describe: s => "FOR " + s.BaseObjectName);
         }
 
         if (Included(ObjectType.User))
         {
             SetComparer.Compare(result, _o, ObjectType.User,
                 source.Users, target.Users,
-                u => u.Name, CompareUser, owner: null, describe: u => u.Type);
+                u => u.Name, CompareUser, describe: u => u.Type);
         }
 
         if (Included(ObjectType.Role))
@@ -109,7 +107,6 @@ public sealed class SchemaComparer
                 source.Roles, target.Roles,
                 r => r.Name,
                 CompareRole,
-                owner: null,
                 describe: r => r.Members.Count == 0 ? "no members" : "members: " + string.Join(", ", r.Members));
         }
 
@@ -120,7 +117,7 @@ public sealed class SchemaComparer
                 target.Permissions.Where(PermissionIncluded),
                 p => p.Key,
                 (b, s, t) => { },
-                owner: null, describe: p => p.Key);
+                describe: p => p.Key);
         }
 
         if (Included(ObjectType.ExtendedProperty))
