@@ -100,7 +100,7 @@ public partial class UpdateBannerViewModel : ObservableObject
         State = UpdateState.Checking;
         try
         {
-            var result = await _service.CheckAsync();
+            var result = await _service.CheckAsync(CancellationToken.None);
             _settings.LastUpdateCheck = DateTime.UtcNow;
             LastChecked = DateTime.Now;
             SettingsStore.Save(_settings);

@@ -19,7 +19,8 @@ public partial class LicenseViewModel : ObservableObject
         _manager = manager;
         _openSettings = openSettings;
         _keyInput = manager.State.LicenseKey ?? "";
-        manager.Changed += (_, _) => Refresh();
+        var ui = System.Windows.Threading.Dispatcher.CurrentDispatcher; // Changed may come from a worker thread
+        manager.Changed += (_, _) => ui.Invoke(Refresh);
     }
 
     public LicenseManager Manager => _manager;
@@ -53,11 +54,11 @@ public partial class LicenseViewModel : ObservableObject
     {
         LicenseStatus.Trial => $"Trial · {DaysLeft} day(s) left",
         LicenseStatus.Licensed => string.IsNullOrWhiteSpace(LicensedTo) ? "Licensed" : "Licensed to " + LicensedTo,
-        LicenseStatus.OfflineGrace => "License verification pending",
+        LicenseStatus.Unverified => "License verification pending",
         LicenseStatus.TrialExpired => "Trial expired",
         LicenseStatus.Expired => "License expired",
         LicenseStatus.Deactivated => "License deactivated",
-        LicenseStatus.TrialUnreadable => "Trial data damaged",
+        LicenseStatus.Tampered => "Trial data damaged",
         _ => "No valid license"
     };
 
@@ -65,7 +66,7 @@ public partial class LicenseViewModel : ObservableObject
     {
         LicenseStatus.Licensed => InfoBarSeverity.Success,
         LicenseStatus.Trial when DaysLeft is > 7 => InfoBarSeverity.Informational,
-        LicenseStatus.Trial or LicenseStatus.OfflineGrace => InfoBarSeverity.Warning,
+        LicenseStatus.Trial or LicenseStatus.Unverified => InfoBarSeverity.Warning,
         _ => InfoBarSeverity.Error
     };
 
@@ -82,8 +83,8 @@ public partial class LicenseViewModel : ObservableObject
         LicenseStatus.TrialExpired => "Your trial has expired",
         LicenseStatus.Expired => "Your license has expired",
         LicenseStatus.Deactivated => "Your license has been deactivated",
-        LicenseStatus.OfflineGrace => "License not verified yet",
-        LicenseStatus.TrialUnreadable => "Trial information is damaged",
+        LicenseStatus.Unverified => "License not verified yet",
+        LicenseStatus.Tampered => "Trial information is damaged",
         _ => "License key invalid"
     };
 
@@ -148,7 +149,7 @@ public partial class LicenseViewModel : ObservableObject
         {
             var status = await _manager.ApplyKeyAsync(KeyInput);
             LastResult = _manager.StatusText;
-            LastResultSeverity = status == LicenseStatus.OfflineGrace ? InfoBarSeverity.Warning
+            LastResultSeverity = status == LicenseStatus.Unverified ? InfoBarSeverity.Warning
                 : status == LicenseStatus.Licensed ? InfoBarSeverity.Success
                 : InfoBarSeverity.Error;
             IsBannerDismissed = false;

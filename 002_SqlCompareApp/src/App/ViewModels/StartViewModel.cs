@@ -25,7 +25,7 @@ public partial class StartViewModel : ObservableObject
     public bool ShowCheckButton => !Update.CanUpdate && !Update.CanRestart;
     public string UpdateButtonText => "Update to " + Update.AvailableVersion;
 
-    public string UpdateStatusText => Update.State == UpdateState.Idle && Update.IsSupported
+    public string UpdateStatusText => Update.State == UpdateState.Hidden && Update.IsSupported
         ? "Click to check whether a newer version is available."
         : Update.StatusText;
 

@@ -32,8 +32,8 @@ public sealed class KindToBrushConverter : IValueConverter
 
     public static SolidColorBrush Solid(object value) => value switch
     {
-        DifferenceKind.SourceOnly => SourceBrush,
-        DifferenceKind.TargetOnly => TargetBrush,
+        DifferenceKind.OnlyInSource => SourceBrush,
+        DifferenceKind.OnlyInTarget => TargetBrush,
         DifferenceKind.Different => DifferentBrush,
         string s when s == "Only in source" => SourceBrush,
         string s when s == "Only in target" => TargetBrush,

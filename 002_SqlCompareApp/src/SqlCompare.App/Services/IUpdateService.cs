@@ -14,7 +14,7 @@ public interface IUpdateService
     bool IsSupported { get; }
 
     /// <summary>Human‑readable reason the service is unsupported.</summary>
-    string UnsupportedReason { get; }
+    string? UnsupportedReason { get; }
 
     /// <summary>The version the running application is currently on.</summary>
     string CurrentVersion { get; }
@@ -22,7 +22,7 @@ public interface IUpdateService
     /// <summary>
     /// Asks the update feed whether a newer version is available.
     /// </summary>
-    Task<UpdateCheckResult> CheckAsync(CancellationToken ct);
+    Task<UpdateCheckResult?> CheckAsync(CancellationToken ct);
 
     /// <summary>
     /// Downloads an update without applying it.

@@ -62,7 +62,7 @@ public partial class ProjectViewModel : ObservableObject
     [RelayCommand]
     private async Task EditSourceAsync()
     {
-        var result = await ConnectionDialog.ShowAsync(_main.Owner, SourceInfo, allowsDatabase: !IsServer, ports: _main, isSource: true);
+        var result = await ConnectionDialog.ShowAsync(_main.Owner, SourceInfo, requiresDatabase: !IsServer, main: _main, isSource: true);
         if (result is null) return;
         Project.Source = result;
         SourceInfo = result;
@@ -72,7 +72,7 @@ public partial class ProjectViewModel : ObservableObject
     [RelayCommand]
     private async Task EditTargetAsync()
     {
-        var result = await ConnectionDialog.ShowAsync(_main.Owner, TargetInfo, allowsDatabase: !IsServer, ports: _main, isSource: false);
+        var result = await ConnectionDialog.ShowAsync(_main.Owner, TargetInfo, requiresDatabase: !IsServer, main: _main, isSource: false);
         if (result is null) return;
         Project.Target = result;
         TargetInfo = result;

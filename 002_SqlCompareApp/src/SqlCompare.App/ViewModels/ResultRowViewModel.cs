@@ -32,14 +32,14 @@ public partial class ResultRowViewModel : ObservableObject
             _ => "Identical",
         };
         StatusOrder = Kind switch { DifferenceKind.OnlyInSource => 0, DifferenceKind.Different => 1, DifferenceKind.OnlyInTarget => 2, _ => 3 };
-        Action = type == ObjectType.Data ? "" : Kind switch
+        Action = type == ObjectType.TableData ? "" : Kind switch
         {
             DifferenceKind.OnlyInSource => "Create",
             DifferenceKind.OnlyInTarget => "Drop",
             DifferenceKind.Different => "Alter",
             _ => "",
         };
-        Details = difference?.Details ?? Array.Empty<DetailDifference>();
+        Details = (IReadOnlyList<DetailDifference>?)difference?.Details ?? Array.Empty<DetailDifference>();
         SimpleDetails = Details.Where(d => !d.IsMultiline && (Kind == DifferenceKind.Different || d.Path != "Definition")).ToList();
         Summary = BuildSummary(difference);
         // Every actionable difference is checked for the sync script by default.

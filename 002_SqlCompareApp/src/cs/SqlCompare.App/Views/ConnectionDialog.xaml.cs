@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows;
-using System.Windows.Animation;
 using System.Windows.Controls;
 using SqlCompare.App.Models;
 using SqlCompare.App.ViewModels;
