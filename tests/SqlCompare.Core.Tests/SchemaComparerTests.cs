@@ -45,4 +45,73 @@ public class SchemaComparerTests
         Assert.Equal((ObjectType.Procedure, "dbo.GetOrders"), Assert.Single(result.IdenticalObjects));
         Assert.Equal(1, result.Summary.Single(s => s.Type == ObjectType.Table).OnlyInSource);
     }
+
+    [Fact]
+    public void Include_and_exclude_filters_match_schemas_and_objects_with_wildcards()
+    {
+        var options = new ComparisonOptions();
+        options.IncludeSchemas.Add("d*");
+        options.ExcludeObjects.Add("dbo.v*");
+        options.ExcludeObjects.Add("fT?tal");
+
+        var result = new SchemaComparer(options).Compare(SchemaFixture.Source(), SchemaFixture.Target());
+        var names = result.Differences.Select(d => d.Name).Concat(result.IdenticalObjects.Select(i => i.Name)).ToList();
+
+        Assert.DoesNotContain("sales.Regions", names);
+        Assert.DoesNotContain("dbo.vOrders", names);
+        Assert.DoesNotContain("dbo.vLegacy", names);
+        Assert.DoesNotContain("dbo.fTotal", names);
+        Assert.Contains("dbo.GetOrders", names);
+        Assert.Contains("dbo.Orders", names);
+
+        options.IncludeObjects.Add("[dbo].[Cust*]");
+        var only = new SchemaComparer(options).Compare(SchemaFixture.Source(), SchemaFixture.Target());
+        var objects = only.Differences.Select(d => (d.Type, d.Name)).Concat(only.IdenticalObjects)
+            .Where(o => o.Type is ObjectType.Table or ObjectType.View or ObjectType.Procedure or ObjectType.Function or ObjectType.Synonym);
+        Assert.Equal(["dbo.Cust", "dbo.Customers"], objects.Select(o => o.Name).Order());
+    }
+
+    [Theory]
+    [InlineData("CREATE VIEW dbo.v AS SELECT 1", "CREATE   VIEW dbo.v\r\n  AS SELECT 1", "IgnoreWhitespace")]
+    [InlineData("CREATE VIEW dbo.v AS SELECT 1", "create view dbo.v as select 1", "IgnoreCase")]
+    [InlineData("CREATE VIEW dbo.v AS SELECT 1", "CREATE VIEW dbo.v AS /* why */ SELECT 1 -- note", "IgnoreComments")]
+    public void Definition_differences_are_ignored_only_with_their_option(string source, string target, string option)
+    {
+        static DatabaseSchema With(string definition)
+        {
+            var db = new DatabaseSchema();
+            db.Modules.Add(new ModuleInfo { Schema = "dbo", Name = "v", Kind = ModuleKind.View, Definition = definition });
+            return db;
+        }
+
+        var off = new ComparisonOptions { IgnoreWhitespace = false };
+        var on = new ComparisonOptions { IgnoreWhitespace = option == "IgnoreWhitespace", IgnoreCase = option == "IgnoreCase", IgnoreComments = option == "IgnoreComments" };
+        if (option != "IgnoreWhitespace") on.IgnoreWhitespace = true;
+
+        Assert.Single(new SchemaComparer(off).Compare(With(source), With(target)).Differences);
+        Assert.Empty(new SchemaComparer(on).Compare(With(source), With(target)).Differences);
+    }
+
+    [Fact]
+    public void System_named_constraints_match_by_columns_unless_names_are_compared()
+    {
+        DatabaseSchema With(string pkName)
+        {
+            var db = new DatabaseSchema();
+            var t = SchemaFixture.Table("dbo", "T", ("Id", "int"));
+            t.Indexes[0].Name = pkName;
+            t.Indexes[0].IsSystemNamed = true;
+            db.Tables.Add(t);
+            return db;
+        }
+
+        var ignoring = new SchemaComparer().Compare(With("PK__T__3214EC07A1"), With("PK__T__3214EC07B2"));
+        var comparing = new SchemaComparer(new ComparisonOptions { IgnoreSystemNamedConstraintNames = false })
+            .Compare(With("PK__T__3214EC07A1"), With("PK__T__3214EC07B2"));
+
+        Assert.Empty(ignoring.Differences);
+        var table = Assert.Single(comparing.Differences);
+        Assert.Equal(2, table.Details.Count);
+        Assert.Contains(table.Details, d => d.Kind == DifferenceKind.OnlyInSource && d.Path.Contains("PK__T__3214EC07A1"));
+    }
 }
