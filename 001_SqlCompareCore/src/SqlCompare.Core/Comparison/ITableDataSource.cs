@@ -1,4 +1,3 @@
-using SqlCompare.Core.Comparison;
 using SqlCompare.Core.Model;
 
 namespace SqlCompare.Core.Comparison;
