@@ -38,7 +38,7 @@ public class Button : System.Windows.Controls.Button
 
 public enum InfoBarSeverity { Informational, Success, Warning, Error }
 
-/// <summary>A message bar with a title, a message and optional content; shown while <see cref="IsOpen"/>.</summary>
+/// <summary>A message bar with an icon, a title and a message; shown while <see cref="IsOpen"/>. Its look is the implicit style in <see cref="Markup.ControlsDictionary"/>.</summary>
 public class InfoBar : ContentControl
 {
     public static readonly DependencyProperty TitleProperty =
@@ -95,7 +95,7 @@ public class PasswordBox : ContentControl
 {
     public static readonly DependencyProperty PasswordProperty =
         DependencyProperty.Register(nameof(Password), typeof(string), typeof(PasswordBox),
-            new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnPasswordChanged));
+            new PropertyMetadata("", OnPasswordChanged));
 
     private readonly System.Windows.Controls.PasswordBox _box = new();
 

@@ -32,7 +32,8 @@ public class ThemesDictionary : ResourceDictionary
     }
 }
 
-/// <summary>The control styles; the stand-in's controls carry their own.</summary>
-public class ControlsDictionary : ResourceDictionary
+/// <summary>The control styles the App merges: the implicit InfoBar style (ControlsDictionary.xaml).</summary>
+public partial class ControlsDictionary : ResourceDictionary
 {
+    public ControlsDictionary() => InitializeComponent();
 }
