@@ -107,6 +107,36 @@ public class SchemaScriptingTests
     }
 
     [Fact]
+    public void Generate_with_drops_writes_only_statements_SQL_Server_accepts_in_an_order_it_accepts()
+    {
+        var script = Generate(new ScriptOptions { IncludeDrops = true, UseTransaction = false });
+        int At(string text)
+        {
+            var index = script.IndexOf(text, StringComparison.Ordinal);
+            Assert.True(index >= 0, text);
+            return index;
+        }
+
+        // Nothing names what the script dropped: the user (CONNECT, membership), the sequence, the column.
+        Assert.True(At("DROP USER [legacy]") < At("DROP ROLE [legacy_readers]"));
+        Assert.DoesNotContain("REVOKE CONNECT", script);
+        Assert.DoesNotContain("DROP MEMBER [legacy]", script);
+        Assert.DoesNotContain("OBJECT::[dbo].[OldNo]", script);
+        Assert.DoesNotContain("N'OldNo'", script);
+        Assert.DoesNotContain("([Fax])", script);
+        Assert.DoesNotContain("N'Fax'", script);
+        // A permission that changes from DENY to GRANT: the revoke comes first.
+        Assert.True(At("REVOKE SELECT ON OBJECT::[dbo].[Customers] TO [app]") < At("GRANT SELECT ON OBJECT::[dbo].[Customers] TO [app]"));
+        // The default and the filtered index on a column that changes type go before ALTER COLUMN and come back after it.
+        var alter = At("ALTER COLUMN [Status] smallint");
+        Assert.True(At("DROP CONSTRAINT [DF_Orders_Status]") < alter && alter < At("CONSTRAINT [DF_Orders_Status] DEFAULT ((1)) FOR [Status]"));
+        Assert.True(At("DROP INDEX [IX_Orders_Open]") < alter && alter < At("CREATE NONCLUSTERED INDEX [IX_Orders_Open]"));
+        // A history table before its table; roles before the schemas they own.
+        Assert.True(At("CREATE TABLE [dbo].[PricesHistory]") < At("HISTORY_TABLE = [dbo].[PricesHistory]"));
+        Assert.True(At("CREATE ROLE [reporting]") < At("CREATE SCHEMA [sales] AUTHORIZATION [reporting]"));
+    }
+
+    [Fact]
     public void Report_writers_name_every_difference()
     {
         var html = new HtmlReportWriter().Write(_result);

@@ -524,11 +524,11 @@ public sealed class SqlSchemaExtractor
                     var idxName = Db.Str(r, "index_name");
                     prop.Level0Type = "SCHEMA";
                     prop.Level0Name = objSchema;
-                    if (objType == "TR")
+                    if (objType is "TR" or "PK" or "UQ" or "F" or "C" or "D")
                     {
                         prop.Level1Type = "TABLE";
                         prop.Level1Name = Db.Str(r, "parent_name");
-                        prop.Level2Type = "TRIGGER";
+                        prop.Level2Type = objType == "TR" ? "TRIGGER" : "CONSTRAINT";
                         prop.Level2Name = objName;
                         prop.Securable = $"{objSchema}.{prop.Level1Name}.{objName}";
                     }

@@ -124,7 +124,13 @@ public sealed class SyncScriptGenerator
                     Batch(ObjectScripter.ScriptDropSynonym(_tgt.Synonyms.First(s => s.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop synonym {d.Name}");
                 foreach (var d in Diffs(ObjectType.UserDefinedType, DifferenceKind.OnlyInTarget))
                     Batch(ObjectScripter.ScriptDropType(_tgt.Types.First(t => t.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop type {d.Name}");
+                foreach (var d in Diffs(ObjectType.Sequence, DifferenceKind.OnlyInTarget).Concat(Diffs(ObjectType.Synonym, DifferenceKind.OnlyInTarget)).Concat(Diffs(ObjectType.UserDefinedType, DifferenceKind.OnlyInTarget)))
+                    _droppedObjects.Add(d.Name);
             }
+
+            // Users and roles come before the schemas that name them as owners.
+            if (_o.IncludeUsersAndRoles)
+                ScriptSecurity();
 
             // Create missing schemas
             foreach (var d in Diffs(ObjectType.Schema, DifferenceKind.OnlyInSource))
@@ -191,7 +197,7 @@ public sealed class SyncScriptGenerator
 
             var nodes = new List<Node>();
             foreach (var t in createTables)
-                nodes.Add(new Node(t.Key, 1, t.Dependencies, () => Batch(_s.ScriptTable(t, true), $"Create table {t.QuotedName}")));
+                nodes.Add(new Node(t.Key, 1, t.HistoryTable is null ? t.Dependencies : [.. t.Dependencies, t.HistoryTable], () => Batch(_s.ScriptTable(t, true), $"Create table {t.QuotedName}")));
             foreach (var t in alterTables)
                 nodes.Add(new Node(t.Key, 0, t.Dependencies, () => AlterTable(t, _tgtTables[t.Key])));
             foreach (var (d, m) in modules)
@@ -223,21 +229,19 @@ public sealed class SyncScriptGenerator
                 Batch(ObjectScripter.ScriptSynonym(created), $"Create synonym {created.QuotedName}");
             }
 
-            if (_o.IncludeUsersAndRoles)
-                ScriptSecurity();
-
             if (_o.IncludePermissions)
             {
-                foreach (var d in Diffs(ObjectType.Permission, DifferenceKind.OnlyInSource))
-                    Batch(ObjectScripter.ScriptPermission(_src.Permissions.First(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase)), revoke: false), null);
+                // Revokes first: a revoke of a target-only DENY would also remove a new GRANT.
                 if (_o.IncludeDrops)
                     foreach (var d in Diffs(ObjectType.Permission, DifferenceKind.OnlyInTarget))
                     {
                         var perm = _tgt.Permissions.First(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
-                        // Permissions on a dropped object are removed along with the object.
-                        if (!SecurableDropped(perm.Securable))
+                        // Permissions on a dropped object, column or grantee are removed along with it.
+                        if (!SecurableDropped(perm.ColumnName is null ? perm.Securable : perm.Securable + "." + perm.ColumnName) && !_droppedObjects.Contains(perm.Grantee))
                             Batch(ObjectScripter.ScriptPermission(perm, revoke: true));
                     }
+                foreach (var d in Diffs(ObjectType.Permission, DifferenceKind.OnlyInSource))
+                    Batch(ObjectScripter.ScriptPermission(_src.Permissions.First(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase)), revoke: false), null);
             }
 
             if (_o.IncludeExtendedProperties)
@@ -442,7 +446,8 @@ public sealed class SyncScriptGenerator
             foreach (var (key, ti) in tgtIndexes)
             {
                 var exists = srcIndexes.TryGetValue(key, out var si);
-                var refsAffected = ti.KeyColumns.Any(c => affected.Contains(c.Name)) || ti.IncludedColumns.Any(c => affected.Contains(c));
+                var refsAffected = ti.KeyColumns.Any(c => affected.Contains(c.Name)) || ti.IncludedColumns.Any(c => affected.Contains(c))
+                    || (ti.FilterDefinition != null && affected.Any(c => ti.FilterDefinition.Contains($"[{c}]", StringComparison.OrdinalIgnoreCase)));
                 if (exists && _cmp.IndexesEquivalent(si!, ti) && !refsAffected) continue;
                 if (!exists && !_o.IncludeDrops && !refsAffected) continue;
                 var what = ti.IsConstraint ? "constraint" : "index";
@@ -471,6 +476,7 @@ public sealed class SyncScriptGenerator
                 if (tc.DefaultName != null)
                     Batch(ObjectScripter.ScriptDropDefault(tt, tc), $"Drop default of column {ObjectScripter.Q(tc.Name)} on {tableName}");
                 Batch(ObjectScripter.ScriptDropColumn(tt, tc), $"Drop column {ObjectScripter.Q(tc.Name)} on {tableName} -- WARNING: data in this column will be lost");
+                _droppedObjects.Add($"{tt.Key}.{tc.Name}");
             }
 
             foreach (var sc in st.Columns.OrderBy(c => c.Ordinal))
@@ -484,8 +490,10 @@ public sealed class SyncScriptGenerator
                     continue;
                 }
 
+                // The default is dropped and added back when it differs, and when the column is altered (a default blocks ALTER COLUMN).
                 var defaultDifferent = !_cmp.Options.NormalizeDefinition(sc.DefaultDefinition).Equals(_cmp.Options.NormalizeDefinition(tc!.DefaultDefinition), StringComparison.Ordinal)
-                    || (sc.DefaultName != null && tc.DefaultName != null && !sc.DefaultIsSystemNamed && !tc.DefaultIsSystemNamed && !sc.DefaultName.Equals(tc.DefaultName, StringComparison.OrdinalIgnoreCase));
+                    || (sc.DefaultName != null && tc.DefaultName != null && !sc.DefaultIsSystemNamed && !tc.DefaultIsSystemNamed && !sc.DefaultName.Equals(tc.DefaultName, StringComparison.OrdinalIgnoreCase))
+                    || (tc.DefaultName != null && !ColumnDefinitionEquivalent(sc, tc));
 
                 if (defaultDifferent && tc.DefaultName != null)
                     Batch(ObjectScripter.ScriptDropDefault(tt, tc), $"Drop default of column {ObjectScripter.Q(tc.Name)} on {tableName}");
@@ -568,7 +576,10 @@ public sealed class SyncScriptGenerator
                         break;
                     case DifferenceKind.OnlyInTarget:
                         if (_o.IncludeDrops)
+                        {
                             Batch(ObjectScripter.ScriptDropUser(_tgt.Users.First(u => u.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop user [{d.Name}]");
+                            _droppedObjects.Add(d.Name);
+                        }
                         break;
                 }
             }
@@ -586,7 +597,7 @@ public sealed class SyncScriptGenerator
                         foreach (var m in sr!.Members.Where(m => !tr!.Members.Contains(m, StringComparer.OrdinalIgnoreCase)))
                             Batch(ObjectScripter.ScriptAddMember(sr.Name, m));
                         if (_o.IncludeDrops)
-                            foreach (var m in tr!.Members.Where(m => !sr.Members.Contains(m, StringComparer.OrdinalIgnoreCase)))
+                            foreach (var m in tr!.Members.Where(m => !sr.Members.Contains(m, StringComparer.OrdinalIgnoreCase) && !_droppedObjects.Contains(m)))
                                 Batch(ObjectScripter.ScriptDropMember(sr.Name, m));
                         if (!sr.IsFixedRole && sr.Owner != null && !string.Equals(sr.Owner, tr!.Owner, StringComparison.OrdinalIgnoreCase))
                             Batch($"ALTER AUTHORIZATION ON ROLE::{ObjectScripter.Q(sr.Name)} TO {ObjectScripter.Q(sr.Owner)}");
@@ -594,9 +605,10 @@ public sealed class SyncScriptGenerator
                     case DifferenceKind.OnlyInTarget:
                         if (_o.IncludeDrops && !tr!.IsFixedRole)
                         {
-                            foreach (var m in tr.Members)
+                            foreach (var m in tr.Members.Where(m => !_droppedObjects.Contains(m)))
                                 Batch(ObjectScripter.ScriptDropMember(tr.Name, m));
                             Batch(ObjectScripter.ScriptDropRole(tr), $"Drop role [{d.Name}]");
+                            _droppedObjects.Add(tr.Name);
                         }
                         break;
                 }
