@@ -99,6 +99,26 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
+    public async Task A_service_that_never_answers_times_out_into_an_unverified_key()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var url = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/api";
+            var manager = new LicenseManager(new LicenseStore(StorePath), new LicenseClient(url, TimeSpan.FromMilliseconds(300)), "1.0.0", () => _now);
+            manager.EnsureTrial();
+
+            Assert.Equal(LicenseStatus.Unverified, await manager.ApplyKeyAsync(Key));
+            Assert.StartsWith("License service not reachable", manager.State.Message);
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
+
+    [Fact]
     public async Task Removing_the_key_returns_to_the_trial_and_the_state_survives_a_reload()
     {
         var manager = Manager(Unreachable());

@@ -103,4 +103,29 @@ public class ServerComparisonTests
         Assert.DoesNotContain("CREDENTIAL", script);
         Assert.DoesNotContain("backup compression", script);
     }
+
+    [Fact]
+    public void Generate_with_drops_writes_valid_statements_in_an_order_SQL_Server_accepts()
+    {
+        var source = ServerFixture.Source();
+        var target = ServerFixture.Target();
+        var script = new ServerScriptGenerator(new ScriptOptions { IncludeDrops = true }).Generate(source, target, new ServerComparer().Compare(source, target));
+        int At(string text)
+        {
+            var index = script.IndexOf(text, StringComparison.Ordinal);
+            Assert.True(index >= 0, text);
+            return index;
+        }
+
+        At("ADD (FAILED_LOGIN_GROUP),\n    ADD (SUCCESSFUL_LOGIN_GROUP)");
+        At("ON_FAILURE = SHUTDOWN)");
+        At("@server = N'REPORTS', @srvproduct = N'SQL Server';");
+        Assert.DoesNotContain("@provider", script);
+        Assert.True(At("CREATE SERVER ROLE [monitoring]") < At("ALTER SERVER ROLE [monitoring] ADD MEMBER [app_rw]"));
+        Assert.True(At("sp_add_job @job_name = N'Backup'") < At("sp_add_alert @name = N'Severity 17'"));
+        Assert.True(At("DROP WORKLOAD GROUP [reports]") < At("DROP RESOURCE POOL [OldPool]"));
+        Assert.True(At("REVOKE VIEW SERVER STATE TO [ops]") < At("GRANT VIEW SERVER STATE TO [ops]"));
+        At("ALTER RESOURCE GOVERNOR DISABLE;");
+        Assert.DoesNotContain("RECONFIGURE;", script[At("ALTER RESOURCE GOVERNOR DISABLE;")..]);
+    }
 }

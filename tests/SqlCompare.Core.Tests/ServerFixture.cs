@@ -25,6 +25,13 @@ internal static class ServerFixture
         s.Databases.Add(new DatabaseSummaryInfo { Name = "master", RecoveryModel = "SIMPLE", CompatibilityLevel = 160 });
         s.ResourcePools.Add(new ResourcePoolInfo { Name = "default", MaxCpuPercent = 100, MaxMemoryPercent = 100 });
         s.ResourcePools.Add(new ResourcePoolInfo { Name = "ml", IsExternal = true, MaxCpuPercent = 50, MaxMemoryPercent = 20, MaxProcesses = 4 });
+        s.ResourceGovernor = new ResourceGovernorInfo { IsEnabled = false };
+        s.Logins.Add(new LoginInfo { Name = "app_rw", Type = "SQL_LOGIN", HasServerAccess = true, ServerRoles = { "monitoring" } });
+        s.ServerRoles.Add(new ServerRoleInfo { Name = "monitoring", Members = { "app_rw" } });
+        s.ServerPermissions.Add(new ServerPermissionInfo { Class = "SERVER", Permission = "VIEW SERVER STATE", State = "GRANT", Grantee = "ops" });
+        s.Audits.Add(new AuditInfo { Name = "Compliance", Type = "FILE", FilePath = @"D:\Audit\", OnFailure = "SHUTDOWN SERVER INSTANCE", IsEnabled = true });
+        s.AuditSpecifications.Add(new AuditSpecificationInfo { Name = "Logins", AuditName = "Compliance", IsEnabled = true, Actions = { "FAILED_LOGIN_GROUP", "SUCCESSFUL_LOGIN_GROUP" } });
+        s.AgentAlerts.Add(new AgentAlertInfo { Name = "Severity 17", Severity = 17, IsEnabled = true, JobName = "Backup" });
         return s;
     }
 
@@ -42,6 +49,10 @@ internal static class ServerFixture
         s.Databases.Add(new DatabaseSummaryInfo { Name = "Shop", RecoveryModel = "SIMPLE", CompatibilityLevel = 160 });
         s.Databases.Add(new DatabaseSummaryInfo { Name = "master", RecoveryModel = "FULL", CompatibilityLevel = 160 });
         s.ResourcePools.Add(new ResourcePoolInfo { Name = "default", MaxCpuPercent = 100, MaxMemoryPercent = 100 });
+        s.ResourcePools.Add(new ResourcePoolInfo { Name = "OldPool", MaxCpuPercent = 30, MaxMemoryPercent = 30 });
+        s.WorkloadGroups.Add(new WorkloadGroupInfo { Name = "reports", PoolName = "OldPool" });
+        s.ResourceGovernor = new ResourceGovernorInfo { IsEnabled = true };
+        s.ServerPermissions.Add(new ServerPermissionInfo { Class = "SERVER", Permission = "VIEW SERVER STATE", State = "DENY", Grantee = "ops" });
         return s;
     }
 

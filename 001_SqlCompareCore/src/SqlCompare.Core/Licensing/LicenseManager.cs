@@ -121,7 +121,8 @@ public sealed class LicenseManager
 			}
 			State.LastValidatedUtc = _utcNow();
 		}
-		catch (Exception ex) when (ex is not OperationCanceledException)
+		// HttpClient's timeout is a TaskCanceledException too; only the caller's own cancellation passes.
+		catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
 		{
 			State.Message = "License service not reachable: " + ex.Message;
 		}

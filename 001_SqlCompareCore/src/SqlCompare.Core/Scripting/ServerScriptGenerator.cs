@@ -70,6 +70,8 @@ public sealed class ServerScriptGenerator
 
         // --- Logins ---------------------------------------------------------------
 
+        // Memberships of logins are added after the server roles are created.
+        var memberships = new List<(string Comment, string Sql)>();
         foreach (var d in Of(ObjectType.Login))
         {
             var login = source.Logins.FirstOrDefault(l => l.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
@@ -80,8 +82,8 @@ public sealed class ServerScriptGenerator
                     {
                         Add($"Create login {Q(login.Name)}", ScriptCreateLogin(login, Todo));
                         foreach (var role in login.ServerRoles.Where(r => r != "public"))
-                            Add($"Add {Q(login.Name)} to server role {Q(role)}",
-                                $"ALTER SERVER ROLE {Q(role)} ADD MEMBER {Q(login.Name)};");
+                            memberships.Add(($"Add {Q(login.Name)} to server role {Q(role)}",
+                                $"ALTER SERVER ROLE {Q(role)} ADD MEMBER {Q(login.Name)};"));
                     }
                     break;
                 case DifferenceKind.OnlyInTarget:
@@ -126,8 +128,8 @@ public sealed class ServerScriptGenerator
                                     {
                                         var role = detail.Path["ServerRole [".Length..^1];
                                         if (detail.Kind == DifferenceKind.OnlyInSource)
-                                            Add($"Add {Q(login.Name)} to server role {Q(role)}",
-                                                $"ALTER SERVER ROLE {Q(role)} ADD MEMBER {Q(login.Name)};");
+                                            memberships.Add(($"Add {Q(login.Name)} to server role {Q(role)}",
+                                                $"ALTER SERVER ROLE {Q(role)} ADD MEMBER {Q(login.Name)};"));
                                         else if (_o.IncludeDrops)
                                             Add($"Remove {Q(login.Name)} from server role {Q(role)}",
                                                 $"ALTER SERVER ROLE {Q(role)} DROP MEMBER {Q(login.Name)};");
@@ -179,10 +181,13 @@ public sealed class ServerScriptGenerator
                     break;
             }
         }
+        foreach (var (comment, sql) in memberships)
+            Add(comment, sql);
 
         // --- Server level permissions ---------------------------------------------
 
-        foreach (var d in Of(ObjectType.ServerPermission))
+        // Revokes first: a revoke of a target-only DENY would also remove a new GRANT.
+        foreach (var d in Of(ObjectType.ServerPermission).OrderByDescending(d => d.Kind == DifferenceKind.OnlyInTarget))
         {
             var perm = (d.Kind == DifferenceKind.OnlyInTarget ? target : source).ServerPermissions
                 .FirstOrDefault(p => p.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
@@ -261,11 +266,13 @@ public sealed class ServerScriptGenerator
                     if (d.Kind == DifferenceKind.Different)
                         sb.AppendLine($"EXEC master.dbo.sp_dropserver @server = {L(ls.Name)}, @droplogins = 'droplogins';");
                     sb.Append($"EXEC master.dbo.sp_addlinkedserver @server = {L(ls.Name)}, @srvproduct = {L(ls.Product ?? "")}");
-                    if (ls.Provider != null) sb.Append($", @provider = {L(ls.Provider)}");
-                    if (ls.DataSource != null) sb.Append($", @datasrc = {L(ls.DataSource)}");
-                    if (ls.Location != null) sb.Append($", @location = {L(ls.Location)}");
-                    if (ls.ProviderString != null) sb.Append($", @provstr = {L(ls.ProviderString)}");
-                    if (ls.Catalog != null) sb.Append($", @catalog = {L(ls.Catalog)}");
+                    // For the product "SQL Server" SQL Server takes no provider or other property (Msg 15428).
+                    var takesProperties = !string.Equals(ls.Product, "SQL Server", StringComparison.OrdinalIgnoreCase);
+                    if (takesProperties && ls.Provider != null) sb.Append($", @provider = {L(ls.Provider)}");
+                    if (takesProperties && ls.DataSource != null) sb.Append($", @datasrc = {L(ls.DataSource)}");
+                    if (takesProperties && ls.Location != null) sb.Append($", @location = {L(ls.Location)}");
+                    if (takesProperties && ls.ProviderString != null) sb.Append($", @provstr = {L(ls.ProviderString)}");
+                    if (takesProperties && ls.Catalog != null) sb.Append($", @catalog = {L(ls.Catalog)}");
                     sb.AppendLine(";");
                     sb.AppendLine(LinkedServerOptions(ls, null));
                     foreach (var login in ls.Logins)
@@ -351,7 +358,7 @@ public sealed class ServerScriptGenerator
                     {
                         asb.Append(audit.Type is "SECURITY LOG" or "SECURITY_LOG" ? "SECURITY_LOG" : "APPLICATION_LOG");
                     }
-                    asb.Append($" WITH (QUEUE_DELAY = {audit.QueueDelayMs}, ON_FAILURE = {(audit.OnFailure ?? "CONTINUE").Replace(' ', '_')})");
+                    asb.Append($" WITH (QUEUE_DELAY = {audit.QueueDelayMs}, ON_FAILURE = {(audit.OnFailure == "SHUTDOWN SERVER INSTANCE" ? "SHUTDOWN" : (audit.OnFailure ?? "CONTINUE").Replace(' ', '_'))})");
                     if (audit.Predicate != null)
                         asb.Append($" WHERE {audit.Predicate}");
                     asb.AppendLine(";");
@@ -378,6 +385,7 @@ public sealed class ServerScriptGenerator
             if (d.Kind == DifferenceKind.Different)
                 specSb.AppendLine($"ALTER SERVER AUDIT SPECIFICATION {Q(spec.Name)} WITH (STATE = OFF);\nDROP SERVER AUDIT SPECIFICATION {Q(spec.Name)};");
             specSb.Append($"CREATE SERVER AUDIT SPECIFICATION {Q(spec.Name)} FOR SERVER AUDIT {Q(spec.AuditName ?? "")}");
+            var added = 0;
             foreach (var action in spec.Actions)
             {
                 if (action.Contains(" BY ", StringComparison.Ordinal))
@@ -386,7 +394,7 @@ public sealed class ServerScriptGenerator
                     Todo($"Audit specification {spec.Name}: object-level action '{action}' must be added manually.");
                     continue;
                 }
-                specSb.Append($"\n    ADD ({action})");
+                specSb.Append($"{(added++ > 0 ? "," : "")}\n    ADD ({action})");
             }
             specSb.AppendLine();
             specSb.Append($"WITH (STATE = {(spec.IsEnabled ? "ON" : "OFF")});");
@@ -494,6 +502,13 @@ public sealed class ServerScriptGenerator
         }
 
         var resourceGovernorChanged = false;
+        // Target-only workload groups go before the pools they use.
+        if (_o.IncludeDrops)
+            foreach (var d in Of(ObjectType.WorkloadGroup).Where(d => d.Kind == DifferenceKind.OnlyInTarget))
+            {
+                Add($"Drop workload group {Q(d.Name)}", $"DROP WORKLOAD GROUP {Q(d.Name)};");
+                resourceGovernorChanged = true;
+            }
         foreach (var d in Of(ObjectType.ResourcePool))
         {
             var poolName = d.Name.EndsWith(" (external)", StringComparison.Ordinal)
@@ -531,11 +546,7 @@ public sealed class ServerScriptGenerator
             switch (d.Kind)
             {
                 case DifferenceKind.OnlyInTarget:
-                    if (_o.IncludeDrops)
-                    {
-                        Add($"Drop workload group {Q(d.Name)}", $"DROP WORKLOAD GROUP {Q(d.Name)};");
-                        resourceGovernorChanged = true;
-                    }
+                    // Dropped before the pools, above.
                     break;
                 default:
                     if (group == null)
@@ -565,7 +576,7 @@ public sealed class ServerScriptGenerator
                     governor.IsEnabled ? "ALTER RESOURCE GOVERNOR RECONFIGURE;" : "ALTER RESOURCE GOVERNOR DISABLE;");
             resourceGovernorChanged = resourceGovernorChanged || governor.IsEnabled;
         }
-        if (resourceGovernorChanged)
+        if (resourceGovernorChanged && source.ResourceGovernor is { IsEnabled: true })
             Add("Apply Resource Governor changes", "ALTER RESOURCE GOVERNOR RECONFIGURE;");
 
         // --- SQL Server Agent -----------------------------------------------------
@@ -600,42 +611,6 @@ public sealed class ServerScriptGenerator
                         $"EXEC msdb.dbo.{opProc} @name = {L(op.Name)}, @enabled = {B(op.IsEnabled)}, @email_address = {L(op.EmailAddress)}, " +
                         $"@pager_address = {L(op.PagerAddress)}, @weekday_pager_start_time = {op.WeekdayPagerStartTime}, @weekday_pager_end_time = {op.WeekdayPagerEndTime}, @pager_days = {op.PagerDays}" +
                         (op.Category != null ? $", @category_name = {L(op.Category)}" : "") + ";");
-                    break;
-            }
-        }
-
-        foreach (var d in Of(ObjectType.AgentAlert))
-        {
-            var alert = source.AgentAlerts.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
-            switch (d.Kind)
-            {
-                case DifferenceKind.OnlyInTarget:
-                    if (_o.IncludeDrops)
-                        Add($"Delete alert {Q(d.Name)}", $"EXEC msdb.dbo.sp_delete_alert @name = {L(d.Name)};");
-                    break;
-                default:
-                    if (alert == null)
-                        continue;
-                    var alertSb = new StringBuilder();
-                    if (d.Kind == DifferenceKind.Different)
-                        alertSb.AppendLine($"EXEC msdb.dbo.sp_delete_alert @name = {L(alert.Name)};");
-                    alertSb.Append($"EXEC msdb.dbo.sp_add_alert @name = {L(alert.Name)}, @message_id = {alert.MessageId}, @severity = {alert.Severity}, @enabled = {B(alert.IsEnabled)}, " +
-                        $"@delay_between_responses = {alert.DelayBetweenResponsesSeconds}, @include_event_description_in = {(alert.IncludeEventDescription == false ? 0 : 1)}");
-                    if (alert.DatabaseName != null) alertSb.Append($", @database_name = {L(alert.DatabaseName)}");
-                    if (alert.EventDescriptionKeyword != null) alertSb.Append($", @event_description_keyword = {L(alert.EventDescriptionKeyword)}");
-                    if (alert.PerformanceCondition != null) alertSb.Append($", @performance_condition = {L(alert.PerformanceCondition)}");
-                    if (alert.JobName != null) alertSb.Append($", @job_name = {L(alert.JobName)}");
-                    if (alert.Category != null) alertSb.Append($", @category_name = {L(alert.Category)}");
-                    alertSb.AppendLine(";");
-                    foreach (var notified in alert.NotifiedOperators)
-                    {
-                        var lastSpace = notified.LastIndexOf(" (", StringComparison.Ordinal);
-                        var opName = lastSpace >= 0 ? notified[..lastSpace] : notified;
-                        var methods = lastSpace >= 0 ? notified[(lastSpace + 2)..].TrimEnd(')') : "email";
-                        var notificationMethod = (methods.Contains("email") ? 1 : 0) | (methods.Contains("pager") ? 2 : 0) | (methods.Contains("net send") ? 4 : 0);
-                        alertSb.AppendLine($"EXEC msdb.dbo.sp_add_notification @alert_name = {L(alert.Name)}, @operator_name = {L(opName)}, @notification_method = {(notificationMethod == 0 ? 1 : notificationMethod)};");
-                    }
-                    Add($"{(d.Kind == DifferenceKind.Different ? "Re-create" : "Add")} alert {Q(alert.Name)}", alertSb.ToString());
                     break;
             }
         }
@@ -714,6 +689,43 @@ public sealed class ServerScriptGenerator
                     }
                     jobSb.AppendLine($"EXEC msdb.dbo.sp_add_jobserver @job_name = {L(job.Name)}, @server_name = N'(local)';");
                     Add($"{(d.Kind == DifferenceKind.Different ? "Re-create" : "Create")} job {Q(job.Name)}", jobSb.ToString());
+                    break;
+            }
+        }
+
+        // Alerts after jobs: an alert names the job it runs.
+        foreach (var d in Of(ObjectType.AgentAlert))
+        {
+            var alert = source.AgentAlerts.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
+            switch (d.Kind)
+            {
+                case DifferenceKind.OnlyInTarget:
+                    if (_o.IncludeDrops)
+                        Add($"Delete alert {Q(d.Name)}", $"EXEC msdb.dbo.sp_delete_alert @name = {L(d.Name)};");
+                    break;
+                default:
+                    if (alert == null)
+                        continue;
+                    var alertSb = new StringBuilder();
+                    if (d.Kind == DifferenceKind.Different)
+                        alertSb.AppendLine($"EXEC msdb.dbo.sp_delete_alert @name = {L(alert.Name)};");
+                    alertSb.Append($"EXEC msdb.dbo.sp_add_alert @name = {L(alert.Name)}, @message_id = {alert.MessageId}, @severity = {alert.Severity}, @enabled = {B(alert.IsEnabled)}, " +
+                        $"@delay_between_responses = {alert.DelayBetweenResponsesSeconds}, @include_event_description_in = {(alert.IncludeEventDescription == false ? 0 : 1)}");
+                    if (alert.DatabaseName != null) alertSb.Append($", @database_name = {L(alert.DatabaseName)}");
+                    if (alert.EventDescriptionKeyword != null) alertSb.Append($", @event_description_keyword = {L(alert.EventDescriptionKeyword)}");
+                    if (alert.PerformanceCondition != null) alertSb.Append($", @performance_condition = {L(alert.PerformanceCondition)}");
+                    if (alert.JobName != null) alertSb.Append($", @job_name = {L(alert.JobName)}");
+                    if (alert.Category != null) alertSb.Append($", @category_name = {L(alert.Category)}");
+                    alertSb.AppendLine(";");
+                    foreach (var notified in alert.NotifiedOperators)
+                    {
+                        var lastSpace = notified.LastIndexOf(" (", StringComparison.Ordinal);
+                        var opName = lastSpace >= 0 ? notified[..lastSpace] : notified;
+                        var methods = lastSpace >= 0 ? notified[(lastSpace + 2)..].TrimEnd(')') : "email";
+                        var notificationMethod = (methods.Contains("email") ? 1 : 0) | (methods.Contains("pager") ? 2 : 0) | (methods.Contains("net send") ? 4 : 0);
+                        alertSb.AppendLine($"EXEC msdb.dbo.sp_add_notification @alert_name = {L(alert.Name)}, @operator_name = {L(opName)}, @notification_method = {(notificationMethod == 0 ? 1 : notificationMethod)};");
+                    }
+                    Add($"{(d.Kind == DifferenceKind.Different ? "Re-create" : "Add")} alert {Q(alert.Name)}", alertSb.ToString());
                     break;
             }
         }
