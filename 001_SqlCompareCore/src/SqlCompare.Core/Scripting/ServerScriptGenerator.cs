@@ -267,12 +267,14 @@ public sealed class ServerScriptGenerator
                         sb.AppendLine($"EXEC master.dbo.sp_dropserver @server = {L(ls.Name)}, @droplogins = 'droplogins';");
                     sb.Append($"EXEC master.dbo.sp_addlinkedserver @server = {L(ls.Name)}, @srvproduct = {L(ls.Product ?? "")}");
                     // For the product "SQL Server" SQL Server takes no provider or other property (Msg 15428).
-                    var takesProperties = !string.Equals(ls.Product, "SQL Server", StringComparison.OrdinalIgnoreCase);
-                    if (takesProperties && ls.Provider != null) sb.Append($", @provider = {L(ls.Provider)}");
-                    if (takesProperties && ls.DataSource != null) sb.Append($", @datasrc = {L(ls.DataSource)}");
-                    if (takesProperties && ls.Location != null) sb.Append($", @location = {L(ls.Location)}");
-                    if (takesProperties && ls.ProviderString != null) sb.Append($", @provstr = {L(ls.ProviderString)}");
-                    if (takesProperties && ls.Catalog != null) sb.Append($", @catalog = {L(ls.Catalog)}");
+                    if (!string.Equals(ls.Product, "SQL Server", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (ls.Provider != null) sb.Append($", @provider = {L(ls.Provider)}");
+                        if (ls.DataSource != null) sb.Append($", @datasrc = {L(ls.DataSource)}");
+                        if (ls.Location != null) sb.Append($", @location = {L(ls.Location)}");
+                        if (ls.ProviderString != null) sb.Append($", @provstr = {L(ls.ProviderString)}");
+                        if (ls.Catalog != null) sb.Append($", @catalog = {L(ls.Catalog)}");
+                    }
                     sb.AppendLine(";");
                     sb.AppendLine(LinkedServerOptions(ls, null));
                     foreach (var login in ls.Logins)

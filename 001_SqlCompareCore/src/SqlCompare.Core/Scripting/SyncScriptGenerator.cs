@@ -119,13 +119,20 @@ public sealed class SyncScriptGenerator
                 }
 
                 foreach (var d in Diffs(ObjectType.Sequence, DifferenceKind.OnlyInTarget))
+                {
                     Batch(ObjectScripter.ScriptDropSequence(_tgt.Sequences.First(s => s.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop sequence {d.Name}");
-                foreach (var d in Diffs(ObjectType.Synonym, DifferenceKind.OnlyInTarget))
-                    Batch(ObjectScripter.ScriptDropSynonym(_tgt.Synonyms.First(s => s.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop synonym {d.Name}");
-                foreach (var d in Diffs(ObjectType.UserDefinedType, DifferenceKind.OnlyInTarget))
-                    Batch(ObjectScripter.ScriptDropType(_tgt.Types.First(t => t.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop type {d.Name}");
-                foreach (var d in Diffs(ObjectType.Sequence, DifferenceKind.OnlyInTarget).Concat(Diffs(ObjectType.Synonym, DifferenceKind.OnlyInTarget)).Concat(Diffs(ObjectType.UserDefinedType, DifferenceKind.OnlyInTarget)))
                     _droppedObjects.Add(d.Name);
+                }
+                foreach (var d in Diffs(ObjectType.Synonym, DifferenceKind.OnlyInTarget))
+                {
+                    Batch(ObjectScripter.ScriptDropSynonym(_tgt.Synonyms.First(s => s.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop synonym {d.Name}");
+                    _droppedObjects.Add(d.Name);
+                }
+                foreach (var d in Diffs(ObjectType.UserDefinedType, DifferenceKind.OnlyInTarget))
+                {
+                    Batch(ObjectScripter.ScriptDropType(_tgt.Types.First(t => t.Key.Equals(d.Name, StringComparison.OrdinalIgnoreCase))), $"Drop type {d.Name}");
+                    _droppedObjects.Add(d.Name);
+                }
             }
 
             // Users and roles come before the schemas that name them as owners.
