@@ -61,6 +61,15 @@ public class SchemaScriptingTests
         // Unselected differences stay out.
         Assert.DoesNotContain("fTotal", script);
         Assert.DoesNotContain("BEGIN TRANSACTION", script);
+
+        // A foreign key of a table outside the selection on a column that changes type is dropped before the alter and added back after it.
+        var source = new DatabaseSchema { Tables = { SchemaFixture.Table("dbo", "Codes", ("Code", "int")) } };
+        var target = new DatabaseSchema { Tables = { SchemaFixture.Table("dbo", "Codes", ("Code", "smallint")), SchemaFixture.Table("dbo", "Uses", ("Id", "int"), ("Code", "smallint")) } };
+        target.Tables[1].ForeignKeys.Add(new ForeignKeyInfo { Name = "FK_Uses_Codes", ReferencedSchema = "dbo", ReferencedTable = "Codes", Columns = { new ForeignKeyColumnInfo { Column = "Code", ReferencedColumn = "Code" } } });
+        var codes = new SyncScriptGenerator().Generate(source, target, new SchemaComparer().Compare(source, target), new HashSet<string> { SyncScriptGenerator.SelectionKey(ObjectType.Table, "dbo.Codes") });
+        var alter = codes.IndexOf("ALTER COLUMN [Code] int");
+        Assert.InRange(codes.IndexOf("DROP CONSTRAINT [FK_Uses_Codes]"), 0, alter);
+        Assert.True(codes.IndexOf("ADD CONSTRAINT [FK_Uses_Codes] FOREIGN KEY ([Code]) REFERENCES [dbo].[Codes] ([Code])") > alter);
     }
 
     [Fact]

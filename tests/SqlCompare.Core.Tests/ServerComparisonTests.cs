@@ -125,6 +125,7 @@ public class ServerComparisonTests
         Assert.True(At("sp_add_job @job_name = N'Backup'") < At("sp_add_alert @name = N'Severity 17'"));
         Assert.True(At("DROP WORKLOAD GROUP [reports]") < At("DROP RESOURCE POOL [OldPool]"));
         Assert.True(At("REVOKE VIEW SERVER STATE TO [ops]") < At("GRANT VIEW SERVER STATE TO [ops]"));
+        Assert.True(At("sysmail_delete_principalprofile_sp @profile_name = N'alerts', @principal_name = N'public';") < At("sysmail_add_principalprofile_sp @profile_name = N'alerts', @principal_name = N'public'"));
         At("ALTER RESOURCE GOVERNOR DISABLE;");
         Assert.DoesNotContain("RECONFIGURE;", script[At("ALTER RESOURCE GOVERNOR DISABLE;")..]);
     }

@@ -32,6 +32,7 @@ internal static class ServerFixture
         s.Audits.Add(new AuditInfo { Name = "Compliance", Type = "FILE", FilePath = @"D:\Audit\", OnFailure = "SHUTDOWN SERVER INSTANCE", IsEnabled = true });
         s.AuditSpecifications.Add(new AuditSpecificationInfo { Name = "Logins", AuditName = "Compliance", IsEnabled = true, Actions = { "FAILED_LOGIN_GROUP", "SUCCESSFUL_LOGIN_GROUP" } });
         s.AgentAlerts.Add(new AgentAlertInfo { Name = "Severity 17", Severity = 17, IsEnabled = true, JobName = "Backup" });
+        s.MailProfiles.Add(new MailProfileInfo { Name = "alerts", Description = "Alerts", Principals = { "public (default)" } });
         return s;
     }
 
@@ -53,6 +54,7 @@ internal static class ServerFixture
         s.WorkloadGroups.Add(new WorkloadGroupInfo { Name = "reports", PoolName = "OldPool" });
         s.ResourceGovernor = new ResourceGovernorInfo { IsEnabled = true };
         s.ServerPermissions.Add(new ServerPermissionInfo { Class = "SERVER", Permission = "VIEW SERVER STATE", State = "DENY", Grantee = "ops" });
+        s.MailProfiles.Add(new MailProfileInfo { Name = "alerts", Principals = { "public (default)" } });
         return s;
     }
 

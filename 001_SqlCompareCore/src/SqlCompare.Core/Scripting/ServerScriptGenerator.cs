@@ -772,10 +772,12 @@ public sealed class ServerScriptGenerator
                     if (d.Kind == DifferenceKind.Different)
                     {
                         profSb.AppendLine($"EXEC msdb.dbo.sysmail_update_profile_sp @profile_name = {L(profile.Name)}, @description = {L(profile.Description)};");
-                        // Account membership of an existing profile is simplest reset by removing and re-adding.
+                        // Account membership and principal associations of an existing profile are simplest reset by removing and re-adding.
                         var removed = target.MailProfiles.FirstOrDefault(x => x.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase))?.Accounts ?? [];
                         foreach (var acc in removed)
                             profSb.AppendLine($"EXEC msdb.dbo.sysmail_delete_profileaccount_sp @profile_name = {L(profile.Name)}, @account_name = {L(acc)};");
+                        foreach (var principal in target.MailProfiles.FirstOrDefault(x => x.Name.Equals(profile.Name, StringComparison.OrdinalIgnoreCase))?.Principals ?? [])
+                            profSb.AppendLine($"EXEC msdb.dbo.sysmail_delete_principalprofile_sp @profile_name = {L(profile.Name)}, @principal_name = {L(principal.EndsWith(" (default)", StringComparison.Ordinal) ? principal[..^" (default)".Length] : principal)};");
                     }
                     else
                         profSb.AppendLine($"EXEC msdb.dbo.sysmail_add_profile_sp @profile_name = {L(profile.Name)}, @description = {L(profile.Description)};");

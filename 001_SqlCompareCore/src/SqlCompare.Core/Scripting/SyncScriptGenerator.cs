@@ -381,6 +381,17 @@ public sealed class SyncScriptGenerator
                     Batch(ObjectScripter.ScriptForeignKey(srcT, fk), $"Add foreign key {ObjectScripter.Q(fk.Name)} on {srcT.QuotedName}");
                 }
             }
+
+            // FKs dropped above on target-only or unselected tables that the source does not
+            // recreate are added back as they were.
+            foreach (var tgtT in _tgt.Tables.Where(t => !_droppedTables.Contains(t.Key)))
+            {
+                if (_srcTables.TryGetValue(tgtT.Key, out var srcT) && Selected(ObjectType.Table, tgtT.Key)) continue;
+                var sourceFks = srcT == null ? new Dictionary<string, ForeignKeyInfo>() : DetailBuilder.ToDictionary(srcT.ForeignKeys, _cmp.GetForeignKeyKey);
+                foreach (var fk in tgtT.ForeignKeys)
+                    if (_droppedForeignKeys.Contains($"{tgtT.Key}:{fk.Name}") && !sourceFks.ContainsKey(_cmp.GetForeignKeyKey(fk)) && TableWillExist(fk.ReferencedKey))
+                        Batch(ObjectScripter.ScriptForeignKey(tgtT, fk), $"Add foreign key {ObjectScripter.Q(fk.Name)} on {tgtT.QuotedName}");
+            }
         }
 
         private bool TableWillExist(string key) =>
