@@ -241,36 +241,35 @@ public sealed class ComparisonOptions
     /// </summary>
     public ComparisonOptions Clone()
     {
-        var copy = (ComparisonOptions)MemberwiseClone();
         var clone = new ComparisonOptions
         {
             IncludeTypes = IncludeTypes is null ? null : new HashSet<ObjectType>(IncludeTypes),
-            IgnoreWhitespace = copy.IgnoreWhitespace,
-            IgnoreCase = copy.IgnoreCase,
-            IgnoreComments = copy.IgnoreComments,
-            IgnoreCollation = copy.IgnoreCollation,
-            IgnoreFileGroups = copy.IgnoreFileGroups,
-            IgnoreFillFactor = copy.IgnoreFillFactor,
-            IgnoreDataCompression = copy.IgnoreDataCompression,
-            IgnoreColumnOrder = copy.IgnoreColumnOrder,
-            IgnoreIdentitySeed = copy.IgnoreIdentitySeed,
-            IgnoreSystemNamedConstraintNames = copy.IgnoreSystemNamedConstraintNames,
-            IgnoreNotTrusted = copy.IgnoreNotTrusted,
-            IgnoreSequenceCurrentValue = copy.IgnoreSequenceCurrentValue,
-            IgnoreAnsiQuotedSettings = copy.IgnoreAnsiQuotedSettings,
-            IgnoreLockOptions = copy.IgnoreLockOptions,
-            IgnoreSchemaOwners = copy.IgnoreSchemaOwners,
-            IgnoreUserLoginMappings = copy.IgnoreUserLoginMappings,
-            IncludeSystemDatabases = copy.IncludeSystemDatabases,
-            IgnoreDatabaseFileSizes = copy.IgnoreDatabaseFileSizes,
-            IgnoreDatabaseFilePaths = copy.IgnoreDatabaseFilePaths,
-            IgnoreServerHardware = copy.IgnoreServerHardware,
-            IgnoreServerPaths = copy.IgnoreServerPaths,
-            IgnoreServerVersion = copy.IgnoreServerVersion,
-            IgnoreFixedServerRoleMembership = copy.IgnoreFixedServerRoleMembership,
-            IgnoreConfigurationValueInUse = copy.IgnoreConfigurationValueInUse,
-            MaxRowDifferencesPerTable = copy.MaxRowDifferencesPerTable,
-            CountsOnly = copy.CountsOnly
+            IgnoreWhitespace = IgnoreWhitespace,
+            IgnoreCase = IgnoreCase,
+            IgnoreComments = IgnoreComments,
+            IgnoreCollation = IgnoreCollation,
+            IgnoreFileGroups = IgnoreFileGroups,
+            IgnoreFillFactor = IgnoreFillFactor,
+            IgnoreDataCompression = IgnoreDataCompression,
+            IgnoreColumnOrder = IgnoreColumnOrder,
+            IgnoreIdentitySeed = IgnoreIdentitySeed,
+            IgnoreSystemNamedConstraintNames = IgnoreSystemNamedConstraintNames,
+            IgnoreNotTrusted = IgnoreNotTrusted,
+            IgnoreSequenceCurrentValue = IgnoreSequenceCurrentValue,
+            IgnoreAnsiQuotedSettings = IgnoreAnsiQuotedSettings,
+            IgnoreLockOptions = IgnoreLockOptions,
+            IgnoreSchemaOwners = IgnoreSchemaOwners,
+            IgnoreUserLoginMappings = IgnoreUserLoginMappings,
+            IncludeSystemDatabases = IncludeSystemDatabases,
+            IgnoreDatabaseFileSizes = IgnoreDatabaseFileSizes,
+            IgnoreDatabaseFilePaths = IgnoreDatabaseFilePaths,
+            IgnoreServerHardware = IgnoreServerHardware,
+            IgnoreServerPaths = IgnoreServerPaths,
+            IgnoreServerVersion = IgnoreServerVersion,
+            IgnoreFixedServerRoleMembership = IgnoreFixedServerRoleMembership,
+            IgnoreConfigurationValueInUse = IgnoreConfigurationValueInUse,
+            MaxRowDifferencesPerTable = MaxRowDifferencesPerTable,
+            CountsOnly = CountsOnly
         };
         clone.ExcludeTypes.UnionWith(ExcludeTypes);
         clone.IncludeSchemas.AddRange(IncludeSchemas);

@@ -3,9 +3,8 @@ using SqlCompare.Core.Model;
 namespace SqlCompare.Core.Comparison;
 
 /// <summary>
-/// One field-level substep of a comparison ("tablo adı: dbo.Orders' → '[dbo].[Orders]'",
-/// "kolon ekle OrderDate: 'datetime' → 'datetime2(3)'",
-/// "index 'IX_Orders_Date' DROP (yalnız target'ta)").
+/// One field-level difference within an object ("Column [OrderDate].DataType: 'datetime' → 'datetime2(3)'",
+/// "Index [IX_Orders_Date]" only in target).
 /// </summary>
 public sealed record DetailDifference(
     string Path,
@@ -14,14 +13,14 @@ public sealed record DetailDifference(
     string? TargetValue
 )
 {
-    /// <summary>Taraflardan herhangi biri çok satırlıysa true.</summary>
+    /// <summary>True when either side spans several lines.</summary>
     public bool IsMultiline => (SourceValue?.Contains('\n') ?? false)
                             || (TargetValue?.Contains('\n') ?? false);
 }
 
 /// <summary>
-/// Bir objede iki ortam arasında gördüğümüz tek farkın tipli sonucu — renderer'ın "type'a göre
-/// grupla" demesini yalın operasyon yapabilen şekil (`result.Differences.Where(d => d.Type == X)`).
+/// One object that differs between the two sides, typed so that a renderer can group by type
+/// with a plain query (<c>result.Differences.Where(d => d.Type == X)</c>).
 /// </summary>
 public sealed class ObjectDifference
 {
@@ -36,11 +35,11 @@ public sealed class ObjectDifference
     public string Name { get; }
     public DifferenceKind Kind { get; }
 
-    /// <summary>Bu objeye ait alan düzeyindeki alt farklar.</summary>
+    /// <summary>The field-level differences of this object.</summary>
     public List<DetailDifference> Details { get; } = new();
 
     /// <summary>
-    /// Serbest biçimli ek bilgi; anahtarlar büyük/küçük harf duyarsız ve sıralı tutulur.
+    /// Free-form extra information; keys are case-insensitive and kept sorted.
     /// </summary>
     public SortedDictionary<string, string> Metadata { get; } = new(StringComparer.OrdinalIgnoreCase);
 
@@ -48,7 +47,7 @@ public sealed class ObjectDifference
 }
 
 /// <summary>
-/// Nesne tipi başına karşılaştırma sayımları.
+/// Comparison counts per object type.
 /// </summary>
 public sealed class ObjectTypeSummary
 {
@@ -67,7 +66,7 @@ public sealed class ObjectTypeSummary
 }
 
 /// <summary>
-/// Bir comparison altında toplanan tüm veri.
+/// Everything a comparison collects.
 /// </summary>
 public sealed class ComparisonResult
 {
@@ -77,32 +76,32 @@ public sealed class ComparisonResult
     public ComparisonKind Kind { get; set; }
 
     /// <summary>
-    /// Comparer'ların koyduğu sorted ek değerler.
+    /// Extra values set by the comparers, sorted.
     /// </summary>
     public SortedDictionary<string, string> Metadata { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Raporda gösterilecek warning'ler.
+    /// Warnings to show in the report.
     /// </summary>
     public List<string> Warnings { get; } = new();
 
     /// <summary>
-    /// Per-type summary sayaçları.
+    /// Per-type summary counts.
     /// </summary>
     public List<ObjectTypeSummary> Summary { get; } = new();
 
     public bool HasDifferences => Differences.Count > 0;
 
-    /// <summary>Yalnız source'ta olan obje sayısı.</summary>
+    /// <summary>Number of objects only in the source.</summary>
     public int OnlyInSourceCount
         => Differences.Count(static d => d.Kind == DifferenceKind.OnlyInSource);
 
-    /// <summary>Yalnız target'ta olan obje sayısı.</summary>
+    /// <summary>Number of objects only in the target.</summary>
     public int OnlyInTargetCount
         => Differences.Count(static d => d.Kind == DifferenceKind.OnlyInTarget);
 
     /// <summary>
-    /// Verilen type'a ait Differences.
+    /// The differences of the given type.
     /// </summary>
     public IEnumerable<ObjectDifference> DifferencesOf(ObjectType type)
         => Differences.Where(d => d.Type == type);
@@ -111,12 +110,12 @@ public sealed class ComparisonResult
         => Differences.Count(static d => d.Kind == DifferenceKind.Different);
 
     /// <summary>
-    /// Comparer'ların bulduğu fark listesi.
+    /// The differences the comparers found.
     /// </summary>
     public List<ObjectDifference> Differences { get; } = new();
 
     /// <summary>
-    /// İki tarafta da aynı kalan object'ler.
+    /// The objects that are the same on both sides.
     /// </summary>
     public List<(ObjectType Type, string Name)> IdenticalObjects { get; } = new();
 }

@@ -79,8 +79,8 @@ public sealed class DetailBuilder
     /// </summary>
     public void Identifier(string name, string? source, string? target)
     {
-        var normalizedSource = Text_NormalizeIdentifier(source);
-        var normalizedTarget = Text_NormalizeIdentifier(target);
+        var normalizedSource = NormalizeIdentifier(source);
+        var normalizedTarget = NormalizeIdentifier(target);
         if (string.Equals(normalizedSource, normalizedTarget, StringComparison.OrdinalIgnoreCase))
         {
             return;
@@ -89,7 +89,7 @@ public sealed class DetailBuilder
         Items.Add(new DetailDifference(Path(name), DifferenceKind.Different, source, target));
     }
 
-    private static string Text_NormalizeIdentifier(string? s) => DataTypeFormatter.NormalizeIdentifier(s);
+    private static string NormalizeIdentifier(string? s) => DataTypeFormatter.NormalizeIdentifier(s);
 
     public void Set(string name, IEnumerable<string> source, IEnumerable<string> target)
     {

@@ -8,19 +8,19 @@ using SqlCompare.Core.Model;
 namespace SqlCompare.Core.Extraction;
 
 /// <summary>
-/// Extrahuje úplnou "paměť serveru" do <see cref="ServerInfo"/>: instance, hardware a HA, sp_configure a trace flagy,
-/// logins a role na serveru a do jejich rolí zapsaní uživatelé, server-level práva, SQL Server Agent, Database Mail,
-/// Resource Governor, Extended Events, linked servery a endpointy, server audity a server triggery, všechny databáze
-/// a jejich soubory, backupové devices.
+/// Extracts the whole configuration of a server into <see cref="ServerInfo"/>: instance, hardware and HA, sp_configure and trace flags,
+/// logins and server roles with their members, server-level permissions, SQL Server Agent, Database Mail,
+/// Resource Governor, Extended Events, linked servers and endpoints, server audits and server triggers, all databases
+/// with their files, backup devices.
 /// </summary>
 /// <remarks>
-/// Připojení předané jako <see cref="SqlConnection"/> zůstává otevřené a nedisponuje se; přetížení s řetězcem si
-/// připojení otevře samo a po extrakci ho zavře.
+/// A connection passed as <see cref="SqlConnection"/> stays open and is not disposed; the overload taking a connection
+/// string opens its own connection and closes it after the extraction.
 /// </remarks>
 public sealed class SqlServerExtractor
 {
     /// <summary>
-    /// Extrahuje celou paměť serveru z připojení podle řetězce. Připojení po dokončení zavře.
+    /// Extracts the whole server through a connection string. Closes the connection when done.
     /// </summary>
     public async Task<ServerInfo> ExtractAsync(string connectionString, CancellationToken ct = default,
         IProgress<string>? progress = null)
@@ -38,7 +38,7 @@ public sealed class SqlServerExtractor
     }
 
     /// <summary>
-    /// Extrahuje celou paměť serveru z otevřeného připojení. Připojení nechá otevřené a neovlivňuje jeho nastavení.
+    /// Extracts the whole server through an open connection. Leaves the connection open and its settings unchanged.
     /// </summary>
     public async Task<ServerInfo> ExtractAsync(SqlConnection conn, CancellationToken ct = default,
         IProgress<string>? progress = null)
@@ -108,7 +108,7 @@ SELECT CONVERT(nvarchar(256), SERVERPROPERTY('ServerName')) AS ServerName,
                 };
             if (info.Properties.TryGetValue("IsIntegratedSecurityOnly", out var secOnly))
                 info.Properties["AuthenticationMode"] = secOnly == "1" ? "Windows" : "Mixed";
-            // @@VERSION je několikařádkový text na jeden zápis inventáře — na záhlaví stačí první řádek
+            // @@VERSION is several lines of text for one inventory entry; the first line is enough for the header
             info.Properties["VersionString"] = info.Properties["VersionString"]?.Split('\n')[0].Trim();
         }).ConfigureAwait(false);
 
@@ -134,7 +134,7 @@ FROM sys.dm_os_sys_info
 
         await Section(info, "socket information", async () =>
         {
-            // SQL Server 2016 SP2 — dřív počty sockety/numa nemá
+            // SQL Server 2016 SP2 and later; earlier versions have no socket/NUMA counts
             await Db.ReadAsync(conn, "SELECT socket_count, cores_per_socket, numa_node_count FROM sys.dm_os_sys_info", r =>
             {
                 info.Properties["SocketCount"] = Db.Str(r, "socket_count");
@@ -199,7 +199,7 @@ FROM sys.configurations ORDER BY name
 
         await Section(info, "logins", async () =>
         {
-            // klíč je JMÉNO (ne principal_id) — členství v rolích níže se páruje podle jména
+            // keyed by NAME (not principal_id): the role memberships below are matched by name
             var loginsByName = new Dictionary<string, LoginInfo>(StringComparer.OrdinalIgnoreCase);
             await Db.ReadAsync(conn, """
 SELECT p.name, p.type_desc, p.is_disabled, p.default_database_name, p.default_language_name, l.is_policy_checked, l.is_expiration_checked,
@@ -428,7 +428,7 @@ FROM sys.server_audit_specifications s LEFT JOIN sys.server_audits a ON a.audit_
                 info.AuditSpecifications.Add(spec);
             }, ct).ConfigureAwait(false);
 
-            // akce server audit specifikací; s auditovaným principálem jako "AKCE BY principál"
+            // server audit specification actions; with an audited principal as "ACTION BY principal"
             await Db.ReadAsync(conn, """
 SELECT s.name AS spec_name, d.audit_action_name, d.class_desc, d.audited_result, pr.name AS principal_name
 FROM sys.server_audit_specification_details d
@@ -448,7 +448,7 @@ LEFT JOIN sys.server_principals pr ON pr.principal_id = d.audited_principal_id
 
         await Section(info, "databases", async () =>
         {
-            // is_accelerated_database_recovery_on až od SQL Server 2019
+            // is_accelerated_database_recovery_on only from SQL Server 2019
             var adrColumn = major >= 15 ? "d.is_accelerated_database_recovery_on" : "CONVERT(bit, 0)";
             var byName = new Dictionary<string, DatabaseSummaryInfo>(StringComparer.OrdinalIgnoreCase);
             await Db.ReadAsync(conn, $"""
@@ -529,7 +529,7 @@ FROM sys.master_files mf ORDER BY mf.database_id, mf.file_id
                 });
             }, ct).ConfigureAwait(false);
 
-            // sys.database_scoped_configurations je per-database — pro každou online uživatelskou DB zvlášť
+            // sys.database_scoped_configurations is per database: read separately for each online user database
             if (major >= 13)
                 foreach (var db in info.Databases.Where(d => d.State == "ONLINE" && !d.IsSystemDatabase))
                 {
@@ -666,7 +666,7 @@ ORDER BY sc.name
         }
         catch (Exception ex) when (ex is SqlException or InvalidOperationException)
         {
-            // Agent neběží / není dostupný (Express, chybějící oprávnění) — ostatní Agent sekce se přeskočí
+            // Agent not running or not available (Express, missing permission): the other Agent sections are skipped
             info.AgentAvailable = false;
             info.Warnings.Add("SQL Server Agent jobs could not be read: " + ex.Message);
             return;
@@ -878,7 +878,7 @@ FROM sys.resource_governor_resource_pools ORDER BY name
                 MaxIopsPerVolume = Db.Int(r, "max_iops_per_volume"),
             }), ct).ConfigureAwait(false);
 
-            var external = major >= 13;   // external resource pools (~R Services) až od SQL Server 2016
+            var external = major >= 13;   // external resource pools (~R Services) only from SQL Server 2016
             if (external)
                 await Db.ReadAsync(conn, "SELECT name, max_cpu_percent, max_memory_percent, max_processes FROM sys.resource_governor_external_resource_pools ORDER BY name", r =>
                     info.ResourcePools.Add(new ResourcePoolInfo
@@ -932,7 +932,7 @@ ORDER BY g.name
             }
             catch (SqlException)
             {
-                // běhový stav nelze přečíst — žádná session se nehlásí jako běžící
+                // the running state cannot be read: no session is reported as running
             }
 
             await Db.ReadAsync(conn, """
@@ -972,9 +972,9 @@ FROM sys.server_event_sessions ORDER BY name
     }
 
     /// <summary>
-    /// Spustí jednu sekci extrakce. <see cref="SqlException"/> a <see cref="InvalidOperationException"/> (chybějící
-    /// oprávnění, nedostupná funkce) se zapíšou do <see cref="ServerInfo.Warnings"/> a extrakce pokračuje;
-    /// u <paramref name="silent"/> sekcí (užší dostupnost) se chyba nezapisuje.
+    /// Runs one section of the extraction. <see cref="SqlException"/> and <see cref="InvalidOperationException"/> (missing
+    /// permission, unavailable feature) are written to <see cref="ServerInfo.Warnings"/> and the extraction goes on;
+    /// for <paramref name="silent"/> sections (narrower availability) the error is not written.
     /// </summary>
     private static async Task Section(ServerInfo info, string name, Func<Task> action, bool silent = false)
     {
@@ -994,7 +994,7 @@ FROM sys.server_event_sessions ORDER BY name
         }
     }
 
-    // -- převod číselníků msdb na text (neznámé hodnoty zůstávají jako číslo) --
+    // -- msdb code values as text (unknown values stay numbers) --
 
     private static string NotifyLevel(int level) => level switch
     {

@@ -99,7 +99,7 @@ public sealed class SqlTableDataSource(string connectionString) : ITableDataSour
         {
             CommandTimeout = CommandTimeoutSeconds,
         };
-        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false))!;
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false));
     }
 
     /// <inheritdoc />
