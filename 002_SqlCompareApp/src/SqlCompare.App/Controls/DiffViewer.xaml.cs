@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-
-#nullable enable
 using System;
 using System.Text;
 using System.Windows;
@@ -8,13 +6,13 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using AvalonEdit = ICSharpCode.AvalonEdit;
-using AETextEditor = ICSharpCode.AvalonEdit.TextEditor;
+using TextEditor = ICSharpCode.AvalonEdit.TextEditor;
 using DiffLineKind = SqlCompare.Core.Text.DiffLineKind;
 
 namespace SqlCompare.App.Controls;
 
 /// <summary>
-/// Side-by-side line diff using <see cref="AETextEditor"/>.
+/// Side-by-side line diff using <see cref="TextEditor"/>.
 /// Both sides share the same line numbering: the source string is one document,
 /// the target string is the other, and a per-line row table keeps them aligned.
 /// Insertion-only hunks are drawn on the left as placeholder rows so the two
@@ -132,7 +130,7 @@ public partial class DiffViewer : UserControl
         UpdateSummary();
     }
 
-    private void Setup(AETextEditor editor, DiffBackgroundRenderer renderer)
+    private void Setup(TextEditor editor, DiffBackgroundRenderer renderer)
     {
         editor.Options.EnableHyperlinks = false;
         editor.Options.EnableEmailHyperlinks = false;
@@ -142,7 +140,7 @@ public partial class DiffViewer : UserControl
         ApplyHighlighting(editor);
     }
 
-    private void ApplyHighlighting(AETextEditor editor)
+    private void ApplyHighlighting(TextEditor editor)
     {
         editor.SyntaxHighlighting = UseSqlHighlighting
             ? ICSharpCode.AvalonEdit.Highlighting.HighlightingManager.Instance.GetDefinition("TSQL")
@@ -271,7 +269,7 @@ public partial class DiffViewer : UserControl
     /// <summary>
     /// Mirrors the scroll position of <paramref name="from"/> onto <paramref name="to"/>.
     /// </summary>
-    private void Sync(AETextEditor from, AETextEditor to)
+    private void Sync(TextEditor from, TextEditor to)
     {
         if (_syncing) return;
         var fromOffset = from.TextArea.TextView.ScrollOffset;

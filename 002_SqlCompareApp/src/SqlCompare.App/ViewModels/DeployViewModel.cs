@@ -269,8 +269,8 @@ public partial class DeployViewModel : ObservableObject
                 ProgressValue = p.Total == 0 ? 0 : 100.0 * p.Index / p.Total;
                 // The first non-comment line of the batch is what the user can
                 // actually recognise - header boxes don't help here.
-                var firstStatement = System.Linq.Enumerable.FirstOrDefault(
-                    p.Batch.Split('\n'), l => !l.TrimStart().StartsWith("--"))?.Trim() ?? "";
+                var firstStatement = p.Batch.Split('\n')
+                    .FirstOrDefault(l => !l.TrimStart().StartsWith("--"))?.Trim() ?? "";
                 ProgressText = $"Batch {p.Index} of {p.Total}: {(firstStatement.Length > 90 ? firstStatement.Substring(0, 90) + "…" : firstStatement)}";
             });
             var result = await new ScriptExecutor().ExecuteAsync(

@@ -108,7 +108,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>Opens a project file, from a path or via a dialog.</summary>
     public async Task OpenProjectFileAsync(string? path = null)
     {
-        path ??= DialogService.OpenFile("RalteVia Compare projects (*.sqlcmp)|*.sqlcmp|All files (*.*)|*.*");
+        path ??= DialogService.OpenFile(ProjectStore.Filter);
         if (path == null) return;
 
         try

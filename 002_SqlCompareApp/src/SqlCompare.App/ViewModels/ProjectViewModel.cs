@@ -143,7 +143,7 @@ public partial class ProjectViewModel : ObservableObject
         var suggested = string.IsNullOrWhiteSpace(Project.Name)
             ? Sanitize(SourceInfo.Database.Length > 0 ? SourceInfo.Database : SourceInfo.Server) + "-vs-" + Sanitize(TargetInfo.Database.Length > 0 ? TargetInfo.Database : TargetInfo.Server)
             : Project.Name;
-        var path = DialogService.SaveFile("RalteVia Compare projects (*.sqlcmp)|*.sqlcmp|All files (*.*)|*.*", suggested + ".sqlcmp", ".sqlcmp");
+        var path = DialogService.SaveFile(ProjectStore.Filter, suggested + ProjectStore.Extension, ProjectStore.Extension);
         if (path is null) return;
         Options.Apply();
         if (string.IsNullOrWhiteSpace(Project.Name))
