@@ -76,6 +76,10 @@ public class DataComparerTests
         Assert.Equal(["Name"], new DataComparer(options).ResolveKey(Customers(), Customers())!);
         options.KeyOverrides["dbo.Customers"] = ["Missing"];
         Assert.Equal(["Id"], new DataComparer(options).ResolveKey(Customers(), Customers())!);
+        var widened = Customers();
+        widened.Columns.Add(new DataColumnInfo { Name = "Region", SqlType = "varchar" });
+        options.KeyOverrides["dbo.Customers"] = ["Region"];
+        Assert.Equal(["Id"], new DataComparer(options).ResolveKey(Customers(), widened)!);
 
         // No key: only the row counts are compared, and a warning names the table.
         var keyless = await Compare(Side("s", Customers([]), SourceRows), Side("t", Customers([]), TargetRows));

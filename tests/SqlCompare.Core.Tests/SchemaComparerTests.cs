@@ -23,7 +23,7 @@ public class SchemaComparerTests
         source.Tables.Add(Table("Customers", ("Id", "int")));
         target.Modules.Add(new ModuleInfo { Schema = "dbo", Name = "vOrders", Kind = ModuleKind.View, Definition = "CREATE VIEW dbo.vOrders AS SELECT 1 AS x" });
         foreach (var s in new[] { source, target })
-            s.Modules.Add(new ModuleInfo { Schema = "dbo", Name = "GetOrders", Kind = ModuleKind.Procedure, Definition = "CREATE PROCEDURE dbo.GetOrders AS SELECT 1" });
+            s.Modules.Add(new ModuleInfo { Schema = "dbo", Name = "GetOrders", Kind = ModuleKind.Procedure, Definition = (s == source ? "Create Or Alter" : "Create") + " PROCEDURE dbo.GetOrders AS SELECT 1" });
 
         var result = new SchemaComparer().Compare(source, target);
 

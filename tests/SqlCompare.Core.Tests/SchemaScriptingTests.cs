@@ -41,6 +41,14 @@ public class SchemaScriptingTests
         Assert.Contains("FOREIGN KEY ([CustomerId]) REFERENCES [dbo].[Customers]", orders);
         Assert.Contains("sp_addextendedproperty @name = N'MS_Description', @value = N'Customer orders'", orders);
         Assert.Contains("GRANT SELECT ON OBJECT::[dbo].[Orders] TO [reporting]", scripter.ScriptObject(_source, ObjectType.Permission, _source.Permissions[0].Key));
+
+        // A disabled check keeps its state; a disabled index that is not scripted is not disabled either.
+        var table = SchemaFixture.Table("dbo", "T", ("Id", "int"), ("Qty", "int"));
+        table.CheckConstraints.Add(new CheckConstraintInfo { Name = "CK_T_Qty", Definition = "([Qty]>(0))", IsDisabled = true });
+        table.Indexes.Add(new IndexInfo { Name = "IX_T_Qty", Type = "NONCLUSTERED", IsDisabled = true, KeyColumns = { new IndexColumnInfo { Name = "Qty" } } });
+        var created = scripter.ScriptTable(table, includeIndexes: false);
+        Assert.Contains("ALTER TABLE [dbo].[T] WITH NOCHECK ADD CONSTRAINT [CK_T_Qty] CHECK ([Qty]>(0))\nALTER TABLE [dbo].[T] NOCHECK CONSTRAINT [CK_T_Qty]", created);
+        Assert.DoesNotContain("IX_T_Qty", created);
     }
 
     [Fact]
@@ -84,6 +92,12 @@ public class SchemaScriptingTests
         Assert.Contains("-- No changes required.", without);
         Assert.Contains("DROP TABLE [dbo].[Legacy]", with);
         Assert.True(with.IndexOf("DROP VIEW [dbo].[vLegacy]") < with.IndexOf("DROP TABLE [dbo].[Legacy]"));
+
+        // Without drops a column only in the target stays, and so does its index.
+        var source = new DatabaseSchema { Tables = { SchemaFixture.Table("dbo", "Codes", ("Code", "int")) } };
+        var target = new DatabaseSchema { Tables = { SchemaFixture.Table("dbo", "Codes", ("Code", "int"), ("Note", "nvarchar(20)")) } };
+        target.Tables[0].Indexes.Add(new IndexInfo { Name = "IX_Codes_Note", Type = "NONCLUSTERED", KeyColumns = { new IndexColumnInfo { Name = "Note" } } });
+        Assert.DoesNotContain("IX_Codes_Note", new SyncScriptGenerator(null, new ScriptOptions { IncludeDrops = false }).Generate(source, target, new SchemaComparer().Compare(source, target), null));
     }
 
     [Fact]
@@ -178,6 +192,7 @@ public class SchemaScriptingTests
         Assert.Equal(2, analysis.DropStatements);
         Assert.Equal(1, analysis.DataLossStatements);
         Assert.True(analysis.HasDataLoss);
+        Assert.Equal(["PRINT 1", "PRINT 2", "PRINT 2", "PRINT 3"], ScriptExecutor.SplitBatches("PRINT 1\nGO\nPRINT 2\nGO 2\nPRINT 3"));
     }
 
     [Fact]

@@ -105,17 +105,18 @@ public sealed class DataComparer
     }
 
     /// <summary>
-    /// The columns to match rows on: the configured key columns for the table when every one exists on the target,
+    /// The columns to match rows on: the configured key columns for the table when every one exists on both sides,
     /// otherwise the source's primary key columns when every one exists on the target, otherwise the shortest unique
     /// key on the source that is present on the target. Null when the table cannot be anchored.
     /// </summary>
     public string[]? ResolveKey(TableDataInfo source, TableDataInfo target)
     {
         var targetColumns = target.Columns.Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var sourceColumns = source.Columns.Select(c => c.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
         bool Usable(IEnumerable<string> cols)
         {
             var list = cols.ToList();
-            return list.Count > 0 && list.All(targetColumns.Contains);
+            return list.Count > 0 && list.All(c => targetColumns.Contains(c) && sourceColumns.Contains(c));
         }
 
         if (_o.KeyOverrides.TryGetValue(source.Key, out var configured) && Usable(configured))

@@ -14,7 +14,7 @@ public static class Db
 	public static string Prepare(string connectionString, string? databaseOverride = null)
 	{
 		var b = new SqlConnectionStringBuilder(connectionString);
-		if (string.IsNullOrEmpty(b.ApplicationName) || b.ApplicationName == "Framework Microsoft SqlClient Data Provider")
+		if (string.IsNullOrEmpty(b.ApplicationName) || b.ApplicationName == new SqlConnectionStringBuilder().ApplicationName)
 		{
 			// No application name, or SqlClient's default one: report ours.
 			b.ApplicationName = ApplicationName;

@@ -488,7 +488,7 @@ public sealed class SqlSchemaExtractor
 
         progress?.Report("Reading extended properties");
         await Db.ReadAsync(conn, """
-            SELECT ep.class, ep.class_desc, ep.name, CONVERT(nvarchar(max), ep.value) AS value, ep.minor_id,
+            SELECT ep.class, ep.class_desc, ep.name, CONVERT(nvarchar(max), ep.value) AS value, ep.major_id, ep.minor_id,
                    o.type AS object_type, os.name AS object_schema, o.name AS object_name, po.name AS parent_name,
                    c.name AS column_name, prm.name AS parameter_name, ix.name AS index_name, sch.name AS schema_name,
                    ts.name AS type_schema, ty.name AS type_name
@@ -563,7 +563,7 @@ public sealed class SqlSchemaExtractor
                     prop.Securable = prop.Level0Name + "." + prop.Level1Name;
                     break;
                 default:
-                    prop.Securable = $"{prop.Class}:{Db.Int(r, "minor_id")}";
+                    prop.Securable = $"{prop.Class}:{Db.Int(r, "major_id")}";
                     break;
             }
             schema.ExtendedProperties.Add(prop);

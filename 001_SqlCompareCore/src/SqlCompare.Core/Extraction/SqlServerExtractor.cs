@@ -854,7 +854,7 @@ LEFT JOIN msdb.sys.database_principals dp ON dp.sid = pp.principal_sid
         {
             await Db.ReadAsync(conn, """
 SELECT c.is_enabled, c.max_outstanding_io_per_volume,
-       CASE WHEN c.classifier_function_id IS NULL THEN NULL ELSE OBJECT_SCHEMA_NAME(c.classifier_function_id) + '.' + OBJECT_NAME(c.classifier_function_id) END AS classifier
+       CASE WHEN c.classifier_function_id IS NULL THEN NULL ELSE OBJECT_SCHEMA_NAME(c.classifier_function_id, DB_ID('master')) + '.' + OBJECT_NAME(c.classifier_function_id, DB_ID('master')) END AS classifier
 FROM sys.resource_governor_configuration c
 """, r => info.ResourceGovernor = new ResourceGovernorInfo
             {

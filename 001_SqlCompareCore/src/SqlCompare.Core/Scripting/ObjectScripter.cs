@@ -75,7 +75,7 @@ public sealed class ObjectScripter
             items.Add($"    PERIOD FOR SYSTEM_TIME ({Q(t.PeriodStartColumn)}, {Q(t.PeriodEndColumn)})");
         foreach (var ix in t.Indexes.Where(i => i.IsConstraint).OrderByDescending(i => i.IsPrimaryKey).ThenBy(i => i.Name))
             items.Add("    " + ScriptInlineConstraint(ix, t.IsMemoryOptimized));
-        foreach (var ck in t.CheckConstraints.OrderBy(c => c.Name))
+        foreach (var ck in t.CheckConstraints.Where(c => !c.IsDisabled && !c.IsNotTrusted).OrderBy(c => c.Name))
             items.Add("    " + ScriptInlineCheck(ck));
         // Inline non-constraint indexes for memory-optimized tables (disk tables need separate CREATE INDEX)
         if (t.IsMemoryOptimized)
@@ -105,8 +105,11 @@ public sealed class ObjectScripter
         if (includeIndexes && !t.IsMemoryOptimized)
             foreach (var ix in t.Indexes.Where(i => !i.IsConstraint).OrderBy(i => i.IsClustered ? 0 : 1).ThenBy(i => i.Name))
                 sb.AppendLine(ScriptIndex(t, ix));
-        foreach (var ix in t.Indexes.Where(i => i.IsDisabled))
+        foreach (var ix in t.Indexes.Where(i => i.IsDisabled && (i.IsConstraint || includeIndexes || t.IsMemoryOptimized)))
             sb.AppendLine($"ALTER INDEX {Q(ix.Name)} ON {t.QuotedName} DISABLE");
+        // Disabled or not trusted checks are added after the table, where WITH NOCHECK can keep their state
+        foreach (var ck in t.CheckConstraints.Where(c => c.IsDisabled || c.IsNotTrusted).OrderBy(c => c.Name))
+            sb.AppendLine(ScriptCheck(t, ck));
 
         return sb.ToString().TrimEnd();
     }

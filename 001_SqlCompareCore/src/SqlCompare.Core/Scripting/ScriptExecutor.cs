@@ -8,7 +8,7 @@ public sealed class ScriptExecutor
 {
     public int CommandTimeoutSeconds { get; set; } = 600; // 0 = no limit
 
-    private static readonly Regex BatchSeparator = new(@"^\s*GO(?:\s+\d+)?\s*(?:--.*)?$",
+    private static readonly Regex BatchSeparator = new(@"^\s*GO(?<count>(?:\s+\d+)?)\s*(?:--.*)?$",
         RegexOptions.Multiline | RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex BlockComment = new(@"/\*.*?\*/", RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex LineComment = new(@"--[^\r\n]*", RegexOptions.Compiled);
@@ -56,10 +56,13 @@ public sealed class ScriptExecutor
     public static List<string> SplitBatches(string script)
     {
         var batches = new List<string>();
-        foreach (var chunk in BatchSeparator.Split(script))
+        // Each chunk is followed by its separator's repeat count: GO 3 runs the batch three times.
+        var chunks = BatchSeparator.Split(script);
+        for (var i = 0; i < chunks.Length; i += 2)
         {
-            var trimmed = chunk.Trim();
-            if (trimmed.Length > 0) batches.Add(trimmed);
+            var trimmed = chunks[i].Trim();
+            var count = i + 1 < chunks.Length && int.TryParse(chunks[i + 1], out var n) ? n : 1;
+            if (trimmed.Length > 0) batches.AddRange(Enumerable.Repeat(trimmed, count));
         }
         return batches;
     }
@@ -80,6 +83,7 @@ public sealed class ScriptExecutor
         var inTransaction = false;
         for (var i = 0; i < batches.Count; i++)
         {
+            if (ct.IsCancellationRequested) await TryRollbackAsync(conn).ConfigureAwait(false);
             ct.ThrowIfCancellationRequested();
             progress?.Report((i + 1, batches.Count, batches[i]));
 
@@ -102,7 +106,7 @@ public sealed class ScriptExecutor
 
                 // A transaction our connection still holds keeps its locks and
                 // keeps any pooled connection busy, so release it explicitly.
-                await TryRollbackAsync(conn).ConfigureAwait(false);
+                result.RolledBack |= await TryRollbackAsync(conn).ConfigureAwait(false);
 
                 result.Duration = DateTime.UtcNow - started;
                 return result;
@@ -128,16 +132,17 @@ public sealed class ScriptExecutor
     /// this connection's work and nothing else.
     /// Includes SET NOEXEC OFF, which a failed generated script leaves on: a connection
     /// returned to the pool in that state runs nothing at all.
+    /// Returns whether a transaction was rolled back.
     /// </summary>
-    private static async Task TryRollbackAsync(SqlConnection conn)
+    private static async Task<bool> TryRollbackAsync(SqlConnection conn)
     {
         try
         {
             await using var cmd = new SqlCommand(
-                "SET NOEXEC OFF; IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION", conn);
-            await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
+                "SET NOEXEC OFF; IF @@TRANCOUNT > 0 BEGIN ROLLBACK TRANSACTION; SELECT 1; END", conn);
+            return await cmd.ExecuteScalarAsync().ConfigureAwait(false) is int;
         }
-        catch { /* broken connection - nothing left to clean up */ }
+        catch { /* broken connection - nothing left to clean up */ return false; }
     }
 }
 

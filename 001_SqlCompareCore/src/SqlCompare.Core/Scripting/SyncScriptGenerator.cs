@@ -409,7 +409,7 @@ public sealed class SyncScriptGenerator
             var srcByName = DetailBuilder.ToDictionary(st.Columns, c => c.Name);
             foreach (var tc in tt.Columns)
             {
-                if (!srcByName.TryGetValue(tc.Name, out var sc)) { result.Add(tc.Name); continue; }
+                if (!srcByName.TryGetValue(tc.Name, out var sc)) { if (_o.IncludeDrops) result.Add(tc.Name); continue; }
                 if (RequiresRebuild(sc, tc) || !ColumnDefinitionEquivalent(sc, tc))
                     result.Add(tc.Name);
             }
