@@ -3,6 +3,7 @@ using System;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 using AvalonEdit = ICSharpCode.AvalonEdit;
@@ -137,6 +138,15 @@ public partial class DiffViewer : UserControl
         editor.Options.HighlightCurrentLine = false;
         editor.ShowLineNumbers = false;
         editor.TextArea.TextView.BackgroundRenderers.Add(renderer);
+        // Keyboard and context-menu copy follow AllowCopy like drag and drop.
+        CommandManager.AddPreviewCanExecuteHandler(editor, (_, e) =>
+        {
+            if (!AllowCopy && e.Command == ApplicationCommands.Copy)
+            {
+                e.CanExecute = false;
+                e.Handled = true;
+            }
+        });
         ApplyHighlighting(editor);
     }
 

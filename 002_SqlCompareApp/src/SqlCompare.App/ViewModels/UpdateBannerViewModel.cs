@@ -174,8 +174,10 @@ public partial class UpdateBannerViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            Show(UpdateState.Available, WpfUi.InfoBarSeverity.Informational,
-                $"RalteVia Compare {_update.Version} is available", "The download was cancelled.");
+            // Later cancels the download and has already closed the banner; it stays closed.
+            if (!_downloadCts.IsCancellationRequested)
+                Show(UpdateState.Available, WpfUi.InfoBarSeverity.Informational,
+                    $"RalteVia Compare {_update.Version} is available", "The download was cancelled.");
         }
         catch (Exception ex)
         {
