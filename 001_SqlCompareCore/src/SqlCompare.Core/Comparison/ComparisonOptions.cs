@@ -169,7 +169,7 @@ public sealed class ComparisonOptions
         // Scripting can emit CREATE OR ALTER where the database text says CREATE
         // (or vice versa); the keyword itself is not a meaningful difference.
         return CreateOrAlter.Replace(normalized,
-            m => m.Value[..6], 1);
+            m => m.Value[.."CREATE".Length], 1);
     }
 
     // Matches CREATE OR ALTER across any whitespace run, in any casing.
